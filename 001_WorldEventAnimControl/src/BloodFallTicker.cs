@@ -1,0 +1,20 @@
+using System;
+using UnityEngine;
+using WorldEventAnimControl;
+
+namespace WorldEventAnimControl;
+
+internal class BloodFallTicker : MonoBehaviour
+{
+    public BloodFallTicker(IntPtr ptr) : base(ptr) { }
+
+    void Update()
+    {
+        Prof.Frame();
+        long t = Prof.Now();
+        CustomTileMats.TickFall();
+        CamProbe.Tick();
+        // This one timing covers both TickFall and CamProbe.
+        Prof.Add("TileMats", t);
+    }
+}
