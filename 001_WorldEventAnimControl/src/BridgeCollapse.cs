@@ -1237,7 +1237,7 @@ namespace WorldEventAnimControl
             }
         }
 
-        private static void KillOne(Enemies.EnemyAgent e, PlayerAgent me)
+        internal static void KillOne(Enemies.EnemyAgent e, PlayerAgent me)
         {
             Dam_EnemyDamageBase dam = e.Damage;
             int limb = 0;

@@ -127,7 +127,7 @@ internal static class EnemyLatch
         }
         catch { }
         if (victim == null || !victim.Alive) return;
-        try { if (victim.Locomotion != null && victim.Locomotion.m_currentStateEnum == Player.PlayerLocomotion.PLOC_State.Down) return; }
+        try { if (victim.Locomotion != null && victim.Locomotion.m_currentStateEnum == Player.PlayerLocomotion.PLOC_State.Downed) return; }
         catch { }
 
         var off = victim.Position - e.Position;
@@ -237,7 +237,7 @@ internal static class EnemyLatch
             return;
         }
         bool victimDown = false;
-        try { victimDown = v.Locomotion != null && v.Locomotion.m_currentStateEnum == Player.PlayerLocomotion.PLOC_State.Down; }
+        try { victimDown = v.Locomotion != null && v.Locomotion.m_currentStateEnum == Player.PlayerLocomotion.PLOC_State.Downed; }
         catch { }
         if (host && victimDown) { End(t, "victim down", true); return; }
 

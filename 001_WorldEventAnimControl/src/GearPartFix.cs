@@ -878,7 +878,7 @@ internal static class GearPartFix
             if (o.T != null)
             {
                 o.T.localPosition = o.P;
-                o.T.localRotation = o.R;
+                o.T.localRotation = o.Rot;
             }
         }
         // The root's scale is put back only under the same condition Apply used to change it.

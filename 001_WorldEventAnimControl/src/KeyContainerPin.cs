@@ -152,7 +152,7 @@ namespace WorldEventAnimControl
                     ((Component)child).gameObject.SetActive(false);
                     cleared++;
                     EntryPoint.L.LogInfo(
-                        $"KeyContainerPin: 주변 소품 숨김 '{((Object)child).name}' (마커 '{((Object)marker).name}')");
+                        $"KeyContainerPin: 주변 소품 숨김 '{((UnityEngine.Object)child).name}' (마커 '{((UnityEngine.Object)marker).name}')");
                 }
             }
 

@@ -191,7 +191,7 @@ internal static class CheckpointVisual
         }
 
         Material emissiveRing = null;
-        if (EntryPoint.RingStyle.Value == (int)RingStyle.Emissive)
+        if (EntryPoint.RingStyle.Value == RingStyle.Emissive)
         {
             emissiveRing = ApplyEmissiveRing(clone, setting.Color.ToUnityColor());
         }

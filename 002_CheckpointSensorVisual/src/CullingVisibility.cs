@@ -69,6 +69,10 @@ namespace CheckpointSensorVisual
 
         static CullingVisibility() => ClassInjector.RegisterTypeInIl2Cpp<CullingVisibility>();
 
+        public CullingVisibility(IntPtr ptr) : base(ptr)
+        {
+        }
+
         internal void Setup(Transform scaleTarget, System.Collections.Generic.List<Renderer> renderers,
             System.Collections.Generic.List<TMPro.TextMeshPro> texts, float radius, float showDistance)
         {

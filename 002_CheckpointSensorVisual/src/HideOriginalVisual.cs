@@ -31,6 +31,10 @@ namespace CheckpointSensorVisual
 
         static HideOriginalVisual() => ClassInjector.RegisterTypeInIl2Cpp<HideOriginalVisual>();
 
+        public HideOriginalVisual(IntPtr ptr) : base(ptr)
+        {
+        }
+
         /// <summary>
         /// The sensor must have at least one child, because the zone disc is looked up under child
         /// 0.
