@@ -198,6 +198,7 @@ internal static class AreaVisibility
         s_keep.Clear(); s_keepObj.Clear(); s_wantNow.Clear(); s_keepOn = true;
         s_active = null;
         s_movedLights.Clear(); s_movedTo = nint.Zero; s_lightsOff.Clear();
+        SetBlock(false);
     }
 
     public static void Setup()
@@ -260,6 +261,7 @@ internal static class AreaVisibility
                 }
                 EntryPoint.L.LogInfo($"AreaVisibility: ZONE {rule.FromZone} 에서 ZONE {string.Join(",", rule.ShowZones)} 같이 렌더링 (노드 {from.Count} → {targets.Count})");
             }
+            SetBlock(s_boxLinks.Count > 0);
         }
         catch (Exception e)
         {

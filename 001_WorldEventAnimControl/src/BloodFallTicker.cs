@@ -14,7 +14,8 @@ internal class BloodFallTicker : MonoBehaviour
         long t = Prof.Now();
         CustomTileMats.TickFall();
         CamProbe.Tick();
-        // This one timing covers both TickFall and CamProbe.
+        TornDoorFix.Tick();
+        // This one timing covers TickFall, CamProbe and TornDoorFix.
         Prof.Add("TileMats", t);
     }
 }

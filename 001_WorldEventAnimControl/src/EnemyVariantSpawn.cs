@@ -230,7 +230,7 @@ namespace WorldEventAnimControl
                 return true;
             try
             {
-                e.Locomotion.AddState(ES_StateEnum.Stop, new ES_StandStill());
+                e.Locomotion.AddState(ES_StateEnum.StandStill, new ES_StandStill());
                 s_standStill.Add(e.Pointer);
                 return true;
             }

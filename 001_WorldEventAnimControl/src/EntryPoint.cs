@@ -230,6 +230,7 @@ public class EntryPoint : BasePlugin
         GTFO.API.LevelAPI.OnLevelCleanup += CreatureShared.Clear;
         AddComponent<EnemyVariantTicker>();
         harmony.PatchAll(typeof(ChargerAnim));
+        harmony.PatchAll(typeof(ChargerAnim.Patch_SetFPSRendering));
         harmony.PatchAll(typeof(SentryIntel));
         // Added after SentryIntel is patched, so the patch is in place before the first reload on
         // level entry.
@@ -376,6 +377,26 @@ public class EntryPoint : BasePlugin
             GTFO.API.LevelAPI.OnLevelCleanup += DramaWatch.Clear;
             AddComponent<DramaWatchTicker>();
         }
+
+        // ---- music force --------------------------------------------------------------------
+        ExtendedWardenEvents.EOSWardenEventManager.Current.AddEventDefinition(
+            "MusicForce", MusicForce.EVENT_ID, MusicForce.OnEvent);
+        harmony.PatchAll(typeof(MusicForce));
+        GTFO.API.LevelAPI.OnLevelCleanup += MusicForce.Clear;
+
+        // ---- birth cap / spawner preview cleanup --------------------------------------------
+        harmony.PatchAll(typeof(BirthCap));
+        GTFO.API.LevelAPI.OnLevelCleanup += BirthCap.Clear;
+        harmony.PatchAll(typeof(SpawnerPreviewCleanup));
+
+        // ---- event scan HUD -----------------------------------------------------------------
+        GTFO.API.LevelAPI.OnEnterLevel += LevelTimer.Wrap("EventScanHud.Setup", EventScanHud.Setup, false);
+        GTFO.API.LevelAPI.OnLevelCleanup += EventScanHud.Clear;
+        AddComponent<EventScanHudTicker>();
+
+        // ---- portal side fix ----------------------------------------------------------------
+        GTFO.API.LevelAPI.OnLevelCleanup += PortalSideFix.Clear;
+        AddComponent<PortalSideFixTicker>();
 
         // ---- music tester (Debug.MusicTester) -----------------------------------------------
         MusicTester.Enabled = Config.Bind("Debug", "MusicTester", false,

@@ -54,6 +54,13 @@ namespace UnityEngine
             Input.EndFrame();
         }
 
+        /// <summary>Not Unity's API: the next level's scene load, destroying every root object not kept with DontDestroyOnLoad.</summary>
+        public static void UnloadScene()
+        {
+            foreach (var g in Object.s_live.OfType<GameObject>().ToArray())
+                if (!g.m_destroyed && g.transform.parent == null && !g.m_keepOnLoad) Object.Destroy(g);
+        }
+
         /// <summary>Camera messages for one rendered frame: OnPreCull, then OnRenderImage on the camera's components.</summary>
         public static void Render(Camera cam)
         {

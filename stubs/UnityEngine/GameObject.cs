@@ -7,6 +7,7 @@ namespace UnityEngine
     public sealed partial class GameObject : Object
     {
         internal readonly List<Component> m_components = new();
+        internal bool m_keepOnLoad;
         private bool m_activeSelf = true;
 
         public GameObject() : this("New Game Object") { }

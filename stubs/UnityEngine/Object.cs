@@ -35,7 +35,7 @@ namespace UnityEngine
         public static void Destroy(Object o) { if (o) o.DestroyNow(); }
         public static void Destroy(Object o, float t) => Destroy(o);
         public static void DestroyImmediate(Object o) => Destroy(o);
-        public static void DontDestroyOnLoad(Object o) { }
+        public static void DontDestroyOnLoad(Object o) { if (o is GameObject g) g.m_keepOnLoad = true; else if (o is Component c && c.gameObject != null) c.gameObject.m_keepOnLoad = true; }
 
         internal virtual void DestroyNow() { m_destroyed = true; s_live.Remove(this); }
 
