@@ -14,6 +14,12 @@ public static class Game
     static Game()
     {
         Console.SetOut(new Tee(Console.Out, s_log));
+        // Every Debug gate of plugin 001 is read once in Load, so the jobs behind them are switched on before it.
+        var cfg = Path.Combine(AppContext.BaseDirectory, "BepInEx", "config");
+        Directory.CreateDirectory(cfg);
+        File.WriteAllText(Path.Combine(cfg, "Bridetia.WorldEventAnimControl.cfg"),
+            "[Debug]\nDevTools = true\nLevelDumps = true\nPerfLab = true\nMusicTester = true\nPositionMarker = true\n"
+            + "TearTestKey = true\nEnemyChargeTestKey = true\nDevFrameCap = 30\n");
         BepInExHost.Start();
     }
 

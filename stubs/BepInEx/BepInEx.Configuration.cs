@@ -32,8 +32,6 @@ namespace BepInEx.Configuration
         private readonly Dictionary<ConfigDefinition, string> m_orphans = new();
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
@@ -60,7 +58,7 @@ namespace BepInEx.Configuration
                 m_entries[configDefinition] = entry;
                 if (File.Exists(ConfigFilePath)) foreach (var kv in ReadFile()) if (!m_entries.ContainsKey(kv.Key) || kv.Key.Equals(configDefinition)) m_orphans[kv.Key] = kv.Value;
                 if (m_orphans.Remove(configDefinition, out var text)) entry.SetSerializedValue(text);
-                if (SaveOnConfigSet) Save();
+                Save();
                 return entry;
             }
         }
@@ -109,17 +107,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        internal void OnSettingChanged(ConfigEntryBase entry)
-        {
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
-            if (SaveOnConfigSet) Save();
-        }
-    }
-
-    public partial class SettingChangedEventArgs : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; }
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
+        internal void OnSettingChanged(ConfigEntryBase entry) => Save();
     }
 
     public abstract partial class ConfigEntryBase
@@ -157,7 +145,6 @@ namespace BepInEx.Configuration
     public sealed partial class ConfigEntry<T> : ConfigEntryBase
     {
         private T m_value;
-        public event EventHandler SettingChanged;
 
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(configFile, definition, typeof(T), defaultValue, description) { m_value = defaultValue; }
@@ -169,7 +156,6 @@ namespace BepInEx.Configuration
             {
                 if (Equals(m_value, value)) return;
                 m_value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.OnSettingChanged(this);
             }
         }

@@ -61,7 +61,6 @@ namespace BepInEx.Unity.IL2CPP
         }
 
         public abstract void Load();
-        public virtual bool Unload() => false;
 
         /// <summary>Registers T with Il2Cpp if needed and adds it to a new GameObject named after T that survives scene loads.</summary>
         public T AddComponent<T>() where T : Il2CppObjectBase

@@ -8,7 +8,6 @@ namespace GTFO.API
         private static readonly Dictionary<string, UnityEngine.Object> s_assets = new(StringComparer.OrdinalIgnoreCase);
 
         public static void RegisterAsset(string path, UnityEngine.Object asset) => s_assets[path] = asset;
-        public static bool ContainsAsset(string path) => s_assets.ContainsKey(path);
 
         public static UnityEngine.Object GetLoadedAsset(string path) => path != null && s_assets.TryGetValue(path, out var a) ? a : null;
         public static TAsset GetLoadedAsset<TAsset>(string path) where TAsset : Il2CppObjectBase => GetLoadedAsset(path)?.Cast<TAsset>();

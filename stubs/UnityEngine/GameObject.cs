@@ -6,12 +6,20 @@ namespace UnityEngine
 {
     public sealed partial class GameObject : Object
     {
-        internal readonly List<Component> m_components = new();
+        internal List<Component> m_components = new();
         internal bool m_keepOnLoad;
         private bool m_activeSelf = true;
 
         public GameObject() : this("New Game Object") { }
-        public GameObject(IntPtr ptr) : base(ptr) { }
+        /// <summary>As under Il2CppInterop, wrapping the pointer of a live object sees that object's components.</summary>
+        public GameObject(IntPtr ptr) : base(ptr)
+        {
+            var native = s_live.OfType<GameObject>().FirstOrDefault(g => g != this && g.Pointer == ptr);
+            if (native == null) return;
+            s_live.Remove(this);
+            m_components = native.m_components;
+            name = native.name;
+        }
         public GameObject(string name) { this.name = name; AddInternal(typeof(Transform)); }
         public GameObject(string name, params System.Type[] components) : this(name) { foreach (var t in components) AddComponent(t); }
 
@@ -91,10 +99,12 @@ namespace UnityEngine
 
         internal override void DestroyNow()
         {
-            foreach (Transform child in transform.m_children.ToArray()) child.gameObject.DestroyNow();
-            foreach (var c in m_components.ToArray()) if (!c.m_destroyed) c.DestroyNow();
+            var t = transform;
+            foreach (Transform child in t.m_children.ToArray()) child.gameObject.DestroyNow();
+            // the Transform (index 0) goes last, so OnDisable/OnDestroy still see the hierarchy
+            foreach (var c in m_components.ToArray().Reverse()) if (!c.m_destroyed) c.DestroyNow();
             base.DestroyNow();
-            transform.SetParentInternal(null);
+            t.SetParentInternal(null);
         }
 
         /// <summary>Instantiate: copies this hierarchy, pointing references inside it at the copies.</summary>

@@ -25,7 +25,7 @@ namespace UnityEngine
         {
             bool an = a is null || a.m_destroyed, bn = b is null || b.m_destroyed;
             if (an || bn) return an && bn;
-            return ReferenceEquals(a, b);
+            return a.Pointer == b.Pointer;
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
         public static implicit operator bool(Object o) => !(o is null || o.m_destroyed);

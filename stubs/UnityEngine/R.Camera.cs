@@ -20,7 +20,8 @@ namespace UnityEngine
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
-        internal bool orthographic { get; set; }
+        /// <summary>Not read by the plugins, but set by the host for orthographic cameras (the map camera) so projection is right.</summary>
+        public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
         public RenderTexture targetTexture { get; set; }
         internal int pixelWidth => targetTexture ? targetTexture.width : Screen.width;

@@ -14,7 +14,6 @@ namespace UnityEngine
     {
         internal Vector3[] m_vertices = new Vector3[0];
         internal Vector3[] m_normals = new Vector3[0];
-        internal Color32[] m_colors32 = new Color32[0];
         internal BoneWeight[] m_boneWeights = new BoneWeight[0];
         internal Matrix4x4[] m_bindposes = new Matrix4x4[0];
         /// <summary>Index lists, one per submesh (triangles).</summary>
@@ -31,7 +30,6 @@ namespace UnityEngine
 
         public Il2CppStructArray<Vector3> vertices { get => (Vector3[])m_vertices.Clone(); set => m_vertices = value?.ToArray() ?? new Vector3[0]; }
         public Il2CppStructArray<Vector3> normals { get => (Vector3[])m_normals.Clone(); set => m_normals = value?.ToArray() ?? new Vector3[0]; }
-        public Il2CppStructArray<Color32> colors32 { get => (Color32[])m_colors32.Clone(); set => m_colors32 = value?.ToArray() ?? new Color32[0]; }
         public Il2CppStructArray<BoneWeight> boneWeights { get => (BoneWeight[])m_boneWeights.Clone(); set => m_boneWeights = value?.ToArray() ?? new BoneWeight[0]; }
         public Il2CppStructArray<Matrix4x4> bindposes { get => (Matrix4x4[])m_bindposes.Clone(); set => m_bindposes = value?.ToArray() ?? new Matrix4x4[0]; }
 

@@ -3,12 +3,17 @@ using UnityEngine;
 
 namespace UnityEngine.Rendering.PostProcessing
 {
-    public partial class ParameterOverride : Il2CppSystem.Object
+    /// <summary>Laid out in native memory as under Il2Cpp, since plugins read it through Pointer: override flag at 0x10, value at 0x14.</summary>
+    public unsafe partial class ParameterOverride : Il2CppSystem.Object
     {
-        public ParameterOverride() { }
+        public ParameterOverride() : base((IntPtr)System.Runtime.InteropServices.NativeMemory.AllocZeroed(0x20)) { }
         public ParameterOverride(IntPtr p) : base(p) { }
+        public bool overrideState { get => *(byte*)(Pointer + 0x10) != 0; set => *(byte*)(Pointer + 0x10) = value ? (byte)1 : (byte)0; }
     }
-    public partial class ParameterOverride<T> : ParameterOverride { public T value; }
+    public unsafe partial class ParameterOverride<T> : ParameterOverride where T : unmanaged
+    {
+        public T value { get => *(T*)(Pointer + 0x14); set => *(T*)(Pointer + 0x14) = value; }
+    }
     public partial class FloatParameter : ParameterOverride<float> { }
     public partial class BoolParameter : ParameterOverride<bool> { }
     public partial class Vector2Parameter : ParameterOverride<Vector2> { }

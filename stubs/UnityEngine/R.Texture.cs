@@ -24,7 +24,6 @@ namespace UnityEngine
         internal Color[] m_pixels = new Color[0];
 
         public Texture2D(IntPtr p) : base(p) { }
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
@@ -33,7 +32,6 @@ namespace UnityEngine
         }
 
         public TextureFormat format { get; private set; }
-        public bool isReadable => true;
 
         internal void Resize(int w, int h) { width = w; height = h; m_pixels = new Color[w * h]; }
 
@@ -55,7 +53,8 @@ namespace UnityEngine
         public void ReadPixels(Rect source, int destX, int destY)
         {
             for (int y = 0; y < (int)source.height; y++)
-                for (int x = 0; x < (int)source.width; x++) SetPixel(destX + x, destY + y, Color.clear);
+                for (int x = 0; x < (int)source.width; x++)
+                    if (destX + x >= 0 && destX + x < width && destY + y >= 0 && destY + y < height) m_pixels[(destY + y) * width + destX + x] = Color.clear;
         }
 
         /// <summary>Decodes PNG/JPG/BMP/TGA/GIF data into this texture; false (texture unchanged) when the data is not an image.</summary>
