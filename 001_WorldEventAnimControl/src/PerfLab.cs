@@ -41,7 +41,7 @@ internal static class PerfLab
     {
         if (!Enabled) return;
         PerfExp.KillTick();
-        StackProf.MainTick();
+        MainTick();
         Measure();
         Shot();
         if (Time.unscaledTime < s_nextCheck) return;
@@ -120,6 +120,16 @@ internal static class PerfLab
             };
         }
         catch (Exception e) { return One("ERROR " + e.Message); }
+    }
+
+    // StackProf's native calls exist only on Windows; where they are missing it is left off after
+    // the first failure, and the other commands keep running.
+    private static bool s_stackOff;
+    private static void MainTick()
+    {
+        if (s_stackOff) return;
+        try { StackProf.MainTick(); }
+        catch (Exception e) { s_stackOff = true; EntryPoint.L.LogWarning($"PERFLAB stackprof off: {e.Message}"); }
     }
 
     private static IEnumerable<string> One(string s) => new[] { s };

@@ -22,6 +22,7 @@ namespace WorldEventAnimControl
         private static readonly List<EnemyAgent> s_left = new List<EnemyAgent>();
         private static float s_checkAt;
         private static int s_killed;
+        private static int s_zone = -1;
 
         public static void OnEvent(WardenObjectiveEventData e)
         {
@@ -30,6 +31,7 @@ namespace WorldEventAnimControl
                 if (!SNet.IsMaster) return;
                 s_queue.Clear();
                 s_killed = 0;
+                s_zone = e.Count;
                 int kept = 0;
                 foreach (EnemyAgent en in PerfExp.AllEnemies())
                 {
@@ -63,7 +65,8 @@ namespace WorldEventAnimControl
                     EnemyAgent en = s_queue.Dequeue();
                     try
                     {
-                        if (en == null || !en.Alive) continue;
+                        // Checked again at dequeue: the enemy may have died or walked into the zone since.
+                        if (en == null || !en.Alive || InZone(en, s_zone)) continue;
                         BridgeCollapse.KillOne(en, me);
                         s_left.Add(en);
                         s_killed++;

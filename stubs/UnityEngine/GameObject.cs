@@ -14,7 +14,7 @@ namespace UnityEngine
         /// <summary>As under Il2CppInterop, wrapping the pointer of a live object sees that object's components.</summary>
         public GameObject(IntPtr ptr) : base(ptr)
         {
-            var native = s_live.OfType<GameObject>().FirstOrDefault(g => g != this && g.Pointer == ptr);
+            var native = s_live.OfType<GameObject>().FirstOrDefault(g => !ReferenceEquals(g, this) && g.Pointer == ptr);
             if (native == null) return;
             s_live.Remove(this);
             m_components = native.m_components;
