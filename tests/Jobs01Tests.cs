@@ -65,6 +65,24 @@ public class Jobs01Tests
     }
 
     [Fact]
+    public void J02_LoopSound_WavForTheIdPlaysThroughUnityInstead()
+    {
+        Level.Fresh();
+        var pcm = new byte[44 + 800];   // 16 bit mono 8 kHz, silent
+        Convert.FromHexString("524946460000000057415645666D74201000000001000100401F0000803E0000020010006461746120030000").CopyTo(pcm, 0);
+        Level.Cfg("LoopSound/4343.wav", "");
+        File.WriteAllBytes(Path.Combine(Level.CfgDir, "LoopSound", "4343.wav"), pcm);
+        GameHost.WardenEvent(8653, e => { e.SoundID = 4343; e.Count = 2; e.Duration = 3f; });
+        var src = GameObject.Find("Bridetia_UnityLoopSound").GetComponentInChildren<AudioSource>();
+        Assert.True(src.isPlaying && src.loop && src.volume == 1f);
+        Assert.DoesNotContain("LoopSound start 4343 x2", Game.Log);
+        Assert.NotEmpty(UnityEngine.Object.FindObjectsOfType<AudioListener>());
+        GameHost.WardenEvent(8654, e => e.SoundID = 4343);
+        GameHost.Frames(1);
+        Assert.Null(GameObject.Find("Bridetia_UnityLoopSound").GetComponentInChildren<AudioSource>());
+    }
+
+    [Fact]
     public void J04_ScreenOverlay_ShowsDrawnCrackThenFades()
     {
         Level.Fresh();

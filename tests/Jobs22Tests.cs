@@ -336,4 +336,24 @@ public class Jobs22Tests
         Assert.Contains("1 mesh(es) swapped, 1 cap(s) switched, 1 part(s) hung", Game.Log);
         GameHost.Cleanup();
     }
+
+    [Fact]
+    public void J32_EnemyCharge_WindsUpRunsAndRamsTargetPlayer()
+    {
+        Level.Fresh();
+        var pd = GameHost.LocalPlayer.Damage;
+        pd.HealthMax = pd.Health = 25f;
+        Level.Cfg("EnemyCharge.json", "{\"Rules\":[{\"Name\":\"ram\",\"EnemyIDs\":[70],\"FirstDelay\":0,\"StartChance\":1,\"WindupTime\":0.3,\"AimLockTime\":0.1,\"Damage\":5,\"Cooldown\":100}]}");
+        var go = new GameObject("Charger");
+        go.AddComponent<Animator>();
+        var en = Enemy(Zone(1), AgentMode.Agressive, new Vector3(0, 0, 10), 70, go);
+        en.AI.Target = new AgentTarget { m_agent = GameHost.LocalPlayer };
+        GameHost.Frames(150);
+        Assert.Contains("CHARGE ram #" + en.GlobalID + " windup at (0.0,0.0,10.0), target slot 0 10.0 m away", Game.Log);
+        Assert.Contains("aim locked: 26.0 m", Game.Log);
+        Assert.Contains("rammed player slot 0: 5 damage", Game.Log);
+        Assert.Equal(20f, pd.Health);
+        Assert.True(en.Position.z < -10f);
+        GameHost.Cleanup();
+    }
 }
