@@ -11,35 +11,15 @@ namespace Tests;
 
 public class Jobs12Tests
 {
-    private static LG_Zone Zone(int alias, LG_LayerType layer = LG_LayerType.MainLayer)
-    {
-        var z = new GameObject("Zone" + alias).AddComponent<LG_Zone>();
-        z.Alias = alias;
-        z.m_layer = new LG_Layer { m_type = layer };
-        z.m_courseNodes.Add(new AIG_CourseNode { m_zone = z });
-        Builder.CurrentFloor.allZones.Add(z);
-        return z;
-    }
-
-    private static EnemyAgent Enemy(LG_Zone z, AgentMode mode)
-    {
-        var go = new GameObject("Enemy");
-        var en = go.AddComponent<EnemyAgent>();
-        go.AddComponent<EnemyAI>();
-        go.AddComponent<Dam_EnemyDamageBase>().HealthMax = 100f;
-        en.Setup(new pEnemySpawnData { mode = mode, courseNode = z.m_courseNodes[0], rotation = Quaternion.identity });
-        return en;
-    }
-
     [Fact]
     public void J21_KillAwakeOutsideZone_KillsAwakeEnemiesOutsideKeptZoneTwoPerFrame()
     {
         Level.Fresh();
-        var keep = Zone(5);
-        var other = Zone(6);
-        var inside = Enemy(keep, AgentMode.Agressive);
-        var asleep = Enemy(other, AgentMode.Hibernate);
-        var awake = Enumerable.Range(0, 3).Select(_ => Enemy(other, AgentMode.Agressive)).ToList();
+        var keep = Level.Zone(5);
+        var other = Level.Zone(6);
+        var inside = Level.Enemy(keep, AgentMode.Agressive);
+        var asleep = Level.Enemy(other, AgentMode.Hibernate);
+        var awake = Enumerable.Range(0, 3).Select(_ => Level.Enemy(other, AgentMode.Agressive)).ToList();
         GameHost.WardenEvent(8674, e => e.Count = 5);
         Assert.Contains("ZONEKILL ZONE 5", Game.Log);
         GameHost.Frames(1);
@@ -74,8 +54,8 @@ public class Jobs12Tests
     public void J20_SplitFail_FailsMissionWhenHoldSquadIsAllDown()
     {
         Level.Fresh();
-        var z6 = Zone(6);
-        var other = Zone(1);
+        var z6 = Level.Zone(6);
+        var other = Level.Zone(1);
         GameHost.LocalPlayer.CourseNode = z6.m_courseNodes[0];
         var hold = new GameObject("PlayerB").AddComponent<Player.PlayerAgent>();
         hold.Owner = new SNetwork.SNet_Player { NickName = "Bee" };
@@ -95,7 +75,7 @@ public class Jobs12Tests
     public void J12_ZoneDarkness_EventDarkensZoneKeepsItDarkAndReleaseRestores()
     {
         Level.Fresh();
-        var zone = Zone(3);
+        var zone = Level.Zone(3);
         var area = Area(zone, "Area B1");
         var lights = new[] { 0f, 5f }.Select(x =>
         {
@@ -181,7 +161,7 @@ public class Jobs12Tests
     public void J16_ExitScanS_BuildsScanThenEventSwitchesItOnAndOff()
     {
         Level.Fresh();
-        var zone = Zone(14);
+        var zone = Level.Zone(14);
         var area = Area(zone, "Area C");
         var block = new GameData.ChainedPuzzleDataBlock { persistentID = 9016 };
         block.ChainedPuzzle.Add(new GameData.ChainedPuzzleComponent());
@@ -204,7 +184,7 @@ public class Jobs12Tests
     public void J17_EndingSequence_FinaleScansWavesMusicAndWinEvents()
     {
         Level.Fresh();
-        var zone = Zone(14);
+        var zone = Level.Zone(14);
         var area = Area(zone, "Area C");
         var puzzle = new GameData.ChainedPuzzleDataBlock { persistentID = 9017 };
         puzzle.ChainedPuzzle.Add(new GameData.ChainedPuzzleComponent());
@@ -254,7 +234,7 @@ public class Jobs12Tests
     public void J15_TwinSync_ScansLightHelpersAndTwoSyncsFinish()
     {
         Level.Fresh();
-        var zones = new[] { Zone(1), Zone(2) };
+        var zones = new[] { Level.Zone(1), Level.Zone(2) };
         var areas = zones.Select(z => Area(z, "Area A")).ToArray();
         var extras = zones.Select(z => { Terminal(z, "T" + z.Alias + "0"); return Terminal(z, "T" + z.Alias + "1"); }).ToArray();
         var puzzle = new GameData.ChainedPuzzleDataBlock { persistentID = 9015 };
@@ -291,10 +271,10 @@ public class Jobs12Tests
         var span = GameObject.CreatePrimitive(PrimitiveType.Cube);
         span.name = "Span";
         span.transform.SetParent(geo.transform, false);
-        var keepZone = Zone(14);
+        var keepZone = Level.Zone(14);
         keepZone.m_courseNodes[0].m_area = Area(keepZone, "Area C");
-        var kept = Enemy(keepZone, AgentMode.Agressive);
-        var outside = Enemy(Zone(1), AgentMode.Hibernate);
+        var kept = Level.Enemy(keepZone, AgentMode.Agressive);
+        var outside = Level.Enemy(Level.Zone(1), AgentMode.Hibernate);
         var me = GameHost.LocalPlayer;
         Level.Cfg("BridgeCollapse.json", "{ \"Tile\": \"Bridge\", \"Groups\": [ { \"Name\": \"Span\", \"Angle\": 30 } ], "
             + "\"TriggerMin\": { \"x\": -1, \"y\": -1, \"z\": -1 }, \"TriggerMax\": { \"x\": 1, \"y\": 3, \"z\": 1 }, "

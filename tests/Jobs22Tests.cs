@@ -11,27 +11,6 @@ namespace Tests;
 
 public class Jobs22Tests
 {
-    private static LG_Zone Zone(int alias, LG_LayerType layer = LG_LayerType.MainLayer)
-    {
-        var z = new GameObject("Zone" + alias).AddComponent<LG_Zone>();
-        z.Alias = alias;
-        z.m_layer = new LG_Layer { m_type = layer };
-        z.m_courseNodes.Add(new AIG_CourseNode { m_zone = z });
-        Builder.CurrentFloor.allZones.Add(z);
-        return z;
-    }
-
-    private static EnemyAgent Enemy(LG_Zone z, AgentMode mode, Vector3 pos = default, uint id = 0, GameObject? go = null)
-    {
-        go ??= new GameObject("Enemy");
-        var en = go.AddComponent<EnemyAgent>();
-        go.AddComponent<EnemyAI>();
-        go.AddComponent<EnemyLocomotion>();
-        go.AddComponent<Dam_EnemyDamageBase>().HealthMax = 100f;
-        en.Setup(new pEnemySpawnData { enemyID = id, mode = mode, courseNode = z.m_courseNodes[0], position = pos, rotation = Quaternion.identity });
-        return en;
-    }
-
     [Fact]
     public void J22_MusicForce_HoldsForcedStateUntilDisabled()
     {
@@ -53,14 +32,14 @@ public class Jobs22Tests
     public void J24_WaveAliveCap_SkipsGroupWhileAwakeEnemiesReachMax()
     {
         Level.Fresh();
-        var z = Zone(1);
+        var z = Level.Zone(1);
         Level.Cfg("WaveAliveCap.json", "{\"Enabled\":true,\"Max\":2}");
         var wave = new SurvivalWave { m_courseNode = z.m_courseNodes[0] };
-        Enemy(z, AgentMode.Agressive);
-        Enemy(z, AgentMode.Hibernate);
+        Level.Enemy(z, AgentMode.Agressive);
+        Level.Enemy(z, AgentMode.Hibernate);
         wave.SpawnGroup();
         Assert.Single(wave.m_groups);
-        Enemy(z, AgentMode.Agressive);
+        Level.Enemy(z, AgentMode.Agressive);
         wave.SpawnGroup();
         Assert.Single(wave.m_groups);
         Assert.Contains("WAVECAP 깨어 있는 적 2마리 (상한 2)", Game.Log);
@@ -79,10 +58,10 @@ public class Jobs22Tests
             z.m_areas.Add(a);
             return a;
         }
-        var z3 = Zone(3);
+        var z3 = Level.Zone(3);
         var e = Area(z3, "Area E");
         var f = Area(z3, "Area F");
-        var other = Area(Zone(3, LG_LayerType.SecondaryLayer), "Area E");
+        var other = Area(Level.Zone(3, LG_LayerType.SecondaryLayer), "Area E");
         Level.Cfg("AreaRename.json", "{\"Zones\":[{\"Zone\":3,\"Map\":{\"E\":\"A\",\"F\":\"B\"}}]}");
         e.PopulateWithSigns();
         Assert.Equal("A", e.m_navInfo.Suffix);
@@ -140,7 +119,7 @@ public class Jobs22Tests
     public void J27_Knockback_BulletHitReactsAndPushesEnemyAway()
     {
         Level.Fresh();
-        var en = Enemy(Zone(1), AgentMode.Agressive, new Vector3(0, 0, 5));
+        var en = Level.Enemy(Level.Zone(1), AgentMode.Agressive, new Vector3(0, 0, 5));
         Level.Cfg("Knockback.json", "{\"Rules\":[{\"Name\":\"shotgun\",\"GearCategoryID\":7,\"Mode\":\"Heavy\",\"PushDistance\":1.5,\"PushTime\":0.25}]}");
         GameHost.Frames(70);
         var data = new pBulletDamageData { damage = 1f, gearCategoryId = 7 };
@@ -223,12 +202,12 @@ public class Jobs22Tests
         GameData.EnemyDataBlock.AddBlock(new GameData.EnemyDataBlock { persistentID = 21 });
         Level.Cfg("EnemySpawnIntel.json", "{\"Rules\":[{\"EnemyIDs\":[20],\"WardenIntel\":\"Chargers incoming\",\"Cooldown\":5}]}");
         GameHost.EnterLevel();
-        var z = Zone(1);
-        Enemy(z, AgentMode.Hibernate, id: 20);
-        Enemy(z, AgentMode.Agressive, id: 21);
+        var z = Level.Zone(1);
+        Level.Enemy(z, AgentMode.Hibernate, id: 20);
+        Level.Enemy(z, AgentMode.Agressive, id: 21);
         Assert.Empty(hud.m_wardenIntel.ShownMessages);
-        Enemy(z, AgentMode.Agressive, id: 20);
-        Enemy(z, AgentMode.Agressive, id: 20);
+        Level.Enemy(z, AgentMode.Agressive, id: 20);
+        Level.Enemy(z, AgentMode.Agressive, id: 20);
         Assert.Equal(new[] { "Chargers incoming" }, hud.m_wardenIntel.ShownMessages);
         Assert.Contains("EnemySpawnIntel: enemy 20 spawned -> intel", Game.Log);
         GuiManager.PlayerLayer = null!;
@@ -249,7 +228,7 @@ public class Jobs22Tests
         var body = new GameObject("g_tank").AddComponent<SkinnedMeshRenderer>();
         body.transform.SetParent(go.transform, false);
         Level.Cfg("EnemyBlood.json", "{\"Rules\":[{\"Name\":\"tank\",\"EnemyIDs\":[30],\"Holder\":\"blood.prefab\",\"Cover\":0.5,\"TumourMaterial\":\"\"}]}");
-        Enemy(Zone(1), AgentMode.Agressive, id: 30, go: go);
+        Level.Enemy(Level.Zone(1), AgentMode.Agressive, id: 30, go: go);
         var over = go.GetComponentsInChildren<SkinnedMeshRenderer>().Single(r => r.name == "g_bridetia_blood");
         Assert.Same(src.sharedMesh, over.sharedMesh);
         Assert.Equal(0.5f, over.sharedMaterial.GetFloat("_Cover"));
@@ -267,7 +246,7 @@ public class Jobs22Tests
         var inv = GameHost.LocalPlayer.gameObject.AddComponent<Player.PlayerInventoryBase>();
         Level.Cfg("EnemyCreatures.json", "{\"LightShy\":[{\"Name\":\"shy\",\"EnemyIDs\":[40]}]}");
         GameHost.Frames(70);
-        var en = Enemy(Zone(1), AgentMode.Agressive, new Vector3(0, 0, 5), 40);
+        var en = Level.Enemy(Level.Zone(1), AgentMode.Agressive, new Vector3(0, 0, 5), 40);
         Assert.Contains("CREATURE light-shy shy on enemy 40", Game.Log);
         inv.WantsFlashlightEnabled = true;
         GameHost.Frames(1);
@@ -290,7 +269,7 @@ public class Jobs22Tests
         GameHost.Frames(70);
         var go = new GameObject("Leech");
         go.AddComponent<Animator>();
-        var en = Enemy(Zone(1), AgentMode.Agressive, new Vector3(0, 0, 2), 50, go);
+        var en = Level.Enemy(Level.Zone(1), AgentMode.Agressive, new Vector3(0, 0, 2), 50, go);
         en.AI.Target = new AgentTarget { m_agent = GameHost.LocalPlayer };
         en.Locomotion.ChangeState(ES_StateEnum.InCombat);
         GameHost.Frames(60);
@@ -328,7 +307,7 @@ public class Jobs22Tests
         head.SetParent(go.transform, false);
         Level.Cfg("EnemyCreatures.json", "{\"Bodies\":[{\"Name\":\"striker\",\"EnemyIDs\":[60],\"Holder\":\"body.prefab\"}]}");
         GameHost.Frames(70);
-        Enemy(Zone(1), AgentMode.Agressive, id: 60, go: go);
+        Level.Enemy(Level.Zone(1), AgentMode.Agressive, id: 60, go: go);
         Assert.Same(newMesh, body.sharedMesh);
         Assert.False(hat.enabled);
         Assert.NotNull(head.Find("Tooth@Head"));
@@ -346,7 +325,7 @@ public class Jobs22Tests
         Level.Cfg("EnemyCharge.json", "{\"Rules\":[{\"Name\":\"ram\",\"EnemyIDs\":[70],\"FirstDelay\":0,\"StartChance\":1,\"WindupTime\":0.3,\"AimLockTime\":0.1,\"Damage\":5,\"Cooldown\":100}]}");
         var go = new GameObject("Charger");
         go.AddComponent<Animator>();
-        var en = Enemy(Zone(1), AgentMode.Agressive, new Vector3(0, 0, 10), 70, go);
+        var en = Level.Enemy(Level.Zone(1), AgentMode.Agressive, new Vector3(0, 0, 10), 70, go);
         en.AI.Target = new AgentTarget { m_agent = GameHost.LocalPlayer };
         GameHost.Frames(150);
         Assert.Contains("CHARGE ram #" + en.GlobalID + " windup at (0.0,0.0,10.0), target slot 0 10.0 m away", Game.Log);
