@@ -363,6 +363,8 @@ public class Jobs81Tests
             Assert.Contains("PERFLAB bogus -> unknown command", Game.Log);
             Assert.Matches(@"PERFLAB measure -> \d+ frames, avg 200\.00 ms", Game.Log);
             Assert.Contains("PERFLAB shot -> ", Game.Log);
+            Level.Enemy(Level.Zone(1), Agents.AgentMode.Agressive);
+            Assert.Contains("SPAWNLOG enemy", Game.Log);
         }
         finally { File.Delete(file); GameHost.Cleanup(); }
     }
