@@ -21,7 +21,11 @@ public static class Game
             "[Debug]\nDevTools = true\nLevelDumps = true\nPerfLab = true\nMusicTester = true\nPositionMarker = true\n"
             + "TearTestKey = true\nEnemyChargeTestKey = true\nDevFrameCap = 30\n");
         BepInExHost.Start();
+        LoadLog = s_log.ToString();
     }
+
+    /// <summary>What the plugins logged while loading.</summary>
+    public static readonly string LoadLog;
 
     /// <summary>Loads the plugins (once) and clears the kept log.</summary>
     public static void Start()
