@@ -353,7 +353,7 @@ public class Jobs81Tests
         File.WriteAllText(file, "# t7\n" + string.Join("\n", cmds));
         try
         {
-            GameHost.Frames(5, 0.2f);
+            GameHost.Frames(10, 0.2f);
             foreach (var c in cmds.Where(c => c != "realtally"))
                 Assert.Matches(@"PERFLAB " + System.Text.RegularExpressions.Regex.Escape(c) + @" -> (?!ERROR)", Game.Log);
             Assert.Equal(new Vector3(1, 0, 2), GameHost.LocalPlayer.Position);

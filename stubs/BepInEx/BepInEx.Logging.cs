@@ -39,17 +39,13 @@ namespace BepInEx.Logging
         public void Log(LogLevel level, object data) => Logger.Write(level, SourceName, data);
         public void Log(LogLevel level, [InterpolatedStringHandlerArgument("level")] BepInExLogInterpolatedStringHandler logHandler) { if (logHandler.Enabled) Log(level, logHandler.ToString()); }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
 
-        public void LogFatal(BepInExFatalLogInterpolatedStringHandler logHandler) => Log(LogLevel.Fatal, logHandler);
         public void LogError(BepInExErrorLogInterpolatedStringHandler logHandler) => Log(LogLevel.Error, logHandler);
         public void LogWarning(BepInExWarningLogInterpolatedStringHandler logHandler) => Log(LogLevel.Warning, logHandler);
-        public void LogMessage(BepInExMessageLogInterpolatedStringHandler logHandler) => Log(LogLevel.Message, logHandler);
         public void LogInfo(BepInExInfoLogInterpolatedStringHandler logHandler) => Log(LogLevel.Info, logHandler);
         public void LogDebug(BepInExDebugLogInterpolatedStringHandler logHandler) => Log(LogLevel.Debug, logHandler);
     }
@@ -86,12 +82,6 @@ namespace BepInEx.Core.Logging.Interpolation
     }
 
     [InterpolatedStringHandler]
-    public partial class BepInExFatalLogInterpolatedStringHandler : BepInExLogInterpolatedStringHandler
-    {
-        public BepInExFatalLogInterpolatedStringHandler(int literalLength, int formattedCount, out bool isEnabled) : base(literalLength, formattedCount, LogLevel.Fatal, out isEnabled) { }
-    }
-
-    [InterpolatedStringHandler]
     public partial class BepInExErrorLogInterpolatedStringHandler : BepInExLogInterpolatedStringHandler
     {
         public BepInExErrorLogInterpolatedStringHandler(int literalLength, int formattedCount, out bool isEnabled) : base(literalLength, formattedCount, LogLevel.Error, out isEnabled) { }
@@ -101,12 +91,6 @@ namespace BepInEx.Core.Logging.Interpolation
     public partial class BepInExWarningLogInterpolatedStringHandler : BepInExLogInterpolatedStringHandler
     {
         public BepInExWarningLogInterpolatedStringHandler(int literalLength, int formattedCount, out bool isEnabled) : base(literalLength, formattedCount, LogLevel.Warning, out isEnabled) { }
-    }
-
-    [InterpolatedStringHandler]
-    public partial class BepInExMessageLogInterpolatedStringHandler : BepInExLogInterpolatedStringHandler
-    {
-        public BepInExMessageLogInterpolatedStringHandler(int literalLength, int formattedCount, out bool isEnabled) : base(literalLength, formattedCount, LogLevel.Message, out isEnabled) { }
     }
 
     [InterpolatedStringHandler]

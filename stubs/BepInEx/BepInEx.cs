@@ -27,21 +27,12 @@ namespace BepInEx
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
     }
 
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public partial class BepInProcess : Attribute
-    {
-        public string ProcessName { get; }
-        public BepInProcess(string ProcessName) { this.ProcessName = ProcessName; }
-    }
-
     /// <summary>BepInEx's folders. Settable so the host can point them elsewhere; the sub-folders follow BepInExRootPath unless set.</summary>
     public static partial class Paths
     {
-        private static string s_root, s_config, s_plugins, s_gameRoot;
-        public static string GameRootPath { get => s_gameRoot ?? AppContext.BaseDirectory; set => s_gameRoot = value; }
+        private static string s_root, s_config;
         public static string BepInExRootPath { get => s_root ?? Path.Combine(AppContext.BaseDirectory, "BepInEx"); set => s_root = value; }
         public static string ConfigPath { get => s_config ?? Path.Combine(BepInExRootPath, "config"); set => s_config = value; }
-        public static string PluginPath { get => s_plugins ?? Path.Combine(BepInExRootPath, "plugins"); set => s_plugins = value; }
     }
 }
 

@@ -24,7 +24,6 @@ namespace GTFO.API.Utilities
     public partial class LiveEditEventArgs
     {
         public LiveEditEventType Type { get; set; }
-        public string FullPath { get; set; }
         public string FileName { get; set; }
     }
 }

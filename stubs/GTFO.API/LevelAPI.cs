@@ -12,6 +12,5 @@ namespace GTFO.API
         public static void RaiseBuildDone() => OnBuildDone?.Invoke();
         public static void RaiseEnterLevel() => OnEnterLevel?.Invoke();
         public static void RaiseLevelCleanup() => OnLevelCleanup?.Invoke();
-        public static void RaiseAfterBuildBatch(int batch) => OnAfterBuildBatch?.Invoke(batch);
     }
 }

@@ -255,7 +255,6 @@ namespace Enemies
     public partial class EnemyPrefabManager : Il2CppSystem.Object
     {
         private static readonly System.Collections.Generic.Dictionary<uint, GameObject> s_prefabs = new();
-        public static void AddEnemyPrefab(uint persistentID, GameObject prefab) => s_prefabs[persistentID] = prefab;
         public static GameObject GetEnemyPrefab(uint persistentID) => s_prefabs.TryGetValue(persistentID, out var p) ? p : null;
     }
 

@@ -17,7 +17,6 @@ namespace GameData
         /// <summary>Registers (or replaces) a block under its persistentID; the host and tests fill the registry with it.</summary>
         public static void AddBlock(T block) => s_blocks[block.persistentID] = block;
         public static T GetBlock(uint persistentID) => s_blocks.TryGetValue(persistentID, out var b) ? b : null;
-        public static bool HasBlock(uint persistentID) => s_blocks.ContainsKey(persistentID);
         /// <summary>Every registered block, in persistentID order.</summary>
         public static Il2CppReferenceArray<T> GetAllBlocks() => new(s_blocks.Values.OrderBy(b => b.persistentID).ToArray());
     }
@@ -30,7 +29,7 @@ namespace GameData
         /// <summary>The scans of the puzzle in order; ChainedPuzzleManager.CreatePuzzleInstance makes one core per entry.</summary>
         public Il2CppSystem.Collections.Generic.List<ChainedPuzzleComponent> ChainedPuzzle = new();
     }
-    public partial class ChainedPuzzleComponent : Il2CppSystem.Object { public uint PuzzleType; }
+    public partial class ChainedPuzzleComponent : Il2CppSystem.Object { }
 
     public partial class ArchetypeDataBlock : GameDataBlockBase<ArchetypeDataBlock>
     {

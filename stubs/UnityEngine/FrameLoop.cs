@@ -76,8 +76,6 @@ namespace UnityEngine
             Step(c);
             return c;
         }
-        internal static void StopCoroutine(Coroutine c) { if (c != null) { c.Done = true; s_coroutines.Remove(c); } }
-        internal static void StopCoroutines(MonoBehaviour b) => s_coroutines.RemoveAll(c => c.Owner == b);
 
         private static void RunCoroutines()
         {
@@ -106,7 +104,6 @@ namespace UnityEngine
         }
 
         internal static void Invoke(MonoBehaviour b, string method, float delay) => s_invokes.Add((b, method, Time.time + delay));
-        internal static void CancelInvoke(MonoBehaviour b) => s_invokes.RemoveAll(i => i.B == b);
         private static void RunInvokes()
         {
             foreach (var i in s_invokes.ToArray())
@@ -125,7 +122,6 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static int frameCount { get; private set; }
-        public static float timeSinceLevelLoad => time;
         private static readonly System.Diagnostics.Stopwatch s_clock = System.Diagnostics.Stopwatch.StartNew();
 
         internal static void Advance(float dt)
@@ -145,15 +141,10 @@ namespace UnityEngine
         public static void Press(KeyCode k) { s_held.Add(k); s_down.Add(k); }
         /// <summary>Not Unity's API: releases a held key (up this frame).</summary>
         public static void Release(KeyCode k) { if (s_held.Remove(k)) s_up.Add(k); }
-        public static void PressMouse(int button) { s_mouse.Add(button); s_mouseDown.Add(button); }
-        public static void ReleaseMouse(int button) => s_mouse.Remove(button);
         internal static void EndFrame() { s_down.Clear(); s_up.Clear(); s_mouseDown.Clear(); }
 
         public static bool GetKey(KeyCode k) => s_held.Contains(k);
         public static bool GetKeyDown(KeyCode k) => s_down.Contains(k);
-        public static bool GetKeyUp(KeyCode k) => s_up.Contains(k);
         public static bool GetMouseButton(int b) => s_mouse.Contains(b);
-        public static bool GetMouseButtonDown(int b) => s_mouseDown.Contains(b);
-        public static Vector3 mousePosition { get; set; }
     }
 }

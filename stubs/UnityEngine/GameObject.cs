@@ -83,7 +83,6 @@ namespace UnityEngine
         public Il2CppArrayBase<T> GetComponents<T>() where T : Component => transform.GetComponents<T>();
         public Il2CppArrayBase<T> GetComponentsInChildren<T>() where T : Component => transform.GetComponentsInChildren<T>();
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive) where T : Component => transform.GetComponentsInChildren<T>(includeInactive);
-        public Il2CppArrayBase<T> GetComponentsInParent<T>() where T : Component => transform.GetComponentsInParent<T>();
 
         public static GameObject Find(string name) => FindAll(typeof(GameObject), false).Cast<GameObject>().FirstOrDefault(g => g.name == name);
         public static GameObject CreatePrimitive(PrimitiveType type)
@@ -189,12 +188,6 @@ namespace UnityEngine
         public Il2CppArrayBase<T> GetComponentsInChildren<T>() where T : Component => GetComponentsInChildren<T>(false);
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive) where T : Component
             => new Il2CppReferenceArray<T>(Walk(transform, includeInactive).SelectMany(x => x.gameObject.m_components).OfType<T>().Where(c => !c.m_destroyed).ToArray());
-        public Il2CppArrayBase<T> GetComponentsInParent<T>() where T : Component
-        {
-            var list = new List<T>();
-            for (var t = transform; t != null; t = t.parent) list.AddRange(t.gameObject.m_components.OfType<T>().Where(c => !c.m_destroyed));
-            return new Il2CppReferenceArray<T>(list.ToArray());
-        }
 
         private static IEnumerable<Transform> Walk(Transform t, bool includeInactive)
         {
@@ -238,10 +231,7 @@ namespace UnityEngine
         public MonoBehaviour(IntPtr ptr) : base(ptr) { }
 
         public Coroutine StartCoroutine(System.Collections.IEnumerator routine) => FrameLoop.StartCoroutine(this, routine);
-        public void StopCoroutine(Coroutine c) => FrameLoop.StopCoroutine(c);
-        public void StopAllCoroutines() => FrameLoop.StopCoroutines(this);
         public void Invoke(string method, float delay) => FrameLoop.Invoke(this, method, delay);
-        public void CancelInvoke() => FrameLoop.CancelInvoke(this);
     }
 
     public sealed partial class Coroutine

@@ -95,7 +95,6 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfType<T>() where T : Object => FindAll(typeof(T), false).Cast<T>().ToArray();
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindAll(typeof(T), includeInactive).Cast<T>().ToArray();
-        public static T FindObjectOfType<T>() where T : Object => (T)FindAll(typeof(T), false).FirstOrDefault();
         public static Il2CppReferenceArray<Object> FindObjectsOfType(Il2CppSystem.Type t) => new(FindAll(t.Managed, false).ToArray());
         public static Il2CppReferenceArray<Object> FindObjectsOfType(Il2CppSystem.Type t, bool includeInactive) => new(FindAll(t.Managed, includeInactive).ToArray());
 

@@ -6,8 +6,8 @@ namespace UnityEngine
 {
     public partial struct BoneWeight
     {
-        public float weight0, weight1, weight2, weight3;
-        public int boneIndex0, boneIndex1, boneIndex2, boneIndex3;
+        public float weight0;
+        public int boneIndex0;
     }
 
     public partial class Mesh : Object

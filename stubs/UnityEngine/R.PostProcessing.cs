@@ -8,7 +8,6 @@ namespace UnityEngine.Rendering.PostProcessing
     {
         public ParameterOverride() : base((IntPtr)System.Runtime.InteropServices.NativeMemory.AllocZeroed(0x20)) { }
         public ParameterOverride(IntPtr p) : base(p) { }
-        public bool overrideState { get => *(byte*)(Pointer + 0x10) != 0; set => *(byte*)(Pointer + 0x10) = value ? (byte)1 : (byte)0; }
     }
     public unsafe partial class ParameterOverride<T> : ParameterOverride where T : unmanaged
     {
