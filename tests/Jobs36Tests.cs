@@ -10,16 +10,8 @@ namespace Tests;
 
 public class Jobs36Tests
 {
-    private static Transform Go(string name, Vector3 pos, Transform? parent = null)
-    {
-        var go = new GameObject(name);
-        if (parent != null) go.transform.SetParent(parent, false);
-        go.transform.position = pos;
-        return go.transform;
-    }
-
     private static T Make<T>(string name, Vector3 pos, Transform? parent = null) where T : Component
-        => Go(name, pos, parent).gameObject.AddComponent<T>();
+        => Level.Go(name, pos, parent).gameObject.AddComponent<T>();
 
     [Fact]
     public void J36_ChargerAnim_ChargerInPortShowsScreenAndSpinsFans()
@@ -82,8 +74,8 @@ public class Jobs36Tests
     {
         Level.Fresh();
         var area = Make<LG_Area>("Area A", Vector3.zero);
-        Go("Floor_1", Vector3.zero, area.transform);
-        Go("floor_2", new Vector3(4, 0, 0), area.transform);
+        Level.Go("Floor_1", Vector3.zero, area.transform);
+        Level.Go("floor_2", new Vector3(4, 0, 0), area.transform);
 
         area.Setup();
 
@@ -105,7 +97,7 @@ public class Jobs36Tests
             var geo = Make<LG_Geomorph>("geo_hub(Clone)", Vector3.zero);
             var b = Make<LG_Area>("Area B", Vector3.zero, geo.transform);
             var a = Make<LG_Area>("Area A", Vector3.zero, geo.transform);
-            var crate = Go("Crate", new Vector3(3, 0, 1), b.transform);
+            var crate = Level.Go("Crate", new Vector3(3, 0, 1), b.transform);
             Make<LG_InternalGate>("Gate", Vector3.zero, geo.transform);
 
             geo.ScanChildrenAreas();
@@ -244,10 +236,10 @@ public class Jobs36Tests
         using var cfg = new LoadCfg("PortalDividerFix.json", "{\"Rules\":[{\"Geomorph\":\"geo_portal\",\"Gate\":\"Gates/Gate_1\",\"Area\":\"Area A\",\"Mode\":\"InFront\"}]}",
             WorldEventAnimControl.PortalDividerFix.Reload);
         var geo = Make<LG_Geomorph>("geo_portal(Clone)", Vector3.zero);
-        var gate = Go("Gate_1", Vector3.zero, Go("Gates", Vector3.zero, geo.transform));
+        var gate = Level.Go("Gate_1", Vector3.zero, Level.Go("Gates", Vector3.zero, geo.transform));
         var area = Make<LG_Area>("Area A", Vector3.zero, geo.transform);
         var area2 = Make<LG_Area>("Area B", Vector3.zero, geo.transform);
-        var wall = Go("Wall", new Vector3(2, 0, 3), area.transform);
+        var wall = Level.Go("Wall", new Vector3(2, 0, 3), area.transform);
 
         area.Setup();
         area2.Setup(); // once per geomorph
@@ -366,9 +358,9 @@ public class Jobs36Tests
     {
         Level.Fresh();
         var land = Make<ElevatorShaftLanding>("Landing", Vector3.zero);
-        var align = Go("ElevatorRideAlign", new Vector3(20, 0, 10), land.transform);
+        var align = Level.Go("ElevatorRideAlign", new Vector3(20, 0, 10), land.transform);
         var ride = Make<ElevatorRide>("Elevator", new Vector3(0, 50, 0));
-        ride.m_elevatorCageEndRef = Go("CageEnd", new Vector3(0, 40, 0), ride.transform);
+        ride.m_elevatorCageEndRef = Level.Go("CageEnd", new Vector3(0, 40, 0), ride.transform);
         ElevatorShaftLanding.Current = land;
         ElevatorRide.Current = ride;
         try

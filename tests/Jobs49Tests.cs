@@ -195,21 +195,12 @@ public class Jobs49Tests
     public void J56_AreaDoorOpen_PlayerEnteringAreaOpensZoneSecurityDoor()
     {
         Level.Fresh();
-        var main = new LG_Layer { m_type = LG_LayerType.MainLayer };
-        LG_Zone Zone(int alias)
-        {
-            var z = new GameObject("Zone" + alias).AddComponent<LG_Zone>();
-            z.Alias = alias;
-            z.m_layer = main;
-            Builder.CurrentFloor.allZones.Add(z);
-            return z;
-        }
         var room = new GameObject("Area_C").AddComponent<LG_Area>();
-        var node = new AIGraph.AIG_CourseNode { m_zone = Zone(5), m_area = room };
+        var node = new AIGraph.AIG_CourseNode { m_zone = Level.Zone(5), m_area = room };
         var gate = new GameObject("Gate").AddComponent<LG_Gate>();
         var door = new GameObject("SecDoor").AddComponent<LG_SecurityDoor>();
         gate.SpawnedDoor = door;
-        Zone(6).m_sourceGate = gate;
+        Level.Zone(6).m_sourceGate = gate;
         Level.Cfg("AreaDoorOpen.json", "{\"Rules\":[{\"Name\":\"hall\",\"Zone\":5,\"Area\":\"_C\",\"DoorZone\":6},"
             + "{\"Name\":\"bad\",\"DoorZone\":6}]}");
 

@@ -10,12 +10,10 @@ public class Jobs63Tests
 {
     static LG_Zone Zone(int alias, out LG_Area area)
     {
-        var z = new GameObject("Zone" + alias).AddComponent<LG_Zone>();
-        z.Alias = alias;
+        var z = Level.Zone(alias);
         area = new GameObject("Area" + alias).AddComponent<LG_Area>();
         area.m_zone = z;
         z.m_areas.Add(area);
-        Builder.CurrentFloor.allZones.Add(z);
         return z;
     }
 

@@ -12,12 +12,7 @@ namespace Tests;
 public class Jobs81Tests
 {
     private static T Make<T>(string name, Transform? parent = null, Vector3 pos = default) where T : Component
-    {
-        var go = new GameObject(name);
-        if (parent != null) go.transform.SetParent(parent, false);
-        go.transform.position = pos;
-        return go.AddComponent<T>();
-    }
+        => Level.Go(name, pos, parent).gameObject.AddComponent<T>();
 
     private static MeshRenderer Box(string name, Transform? parent, Vector3 pos)
     {

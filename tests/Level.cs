@@ -29,6 +29,15 @@ public static class Level
         File.WriteAllText(Path.Combine(CfgDir, file), json);
     }
 
+    /// <summary>A new object at a world position, under parent when one is given.</summary>
+    public static Transform Go(string name, Vector3 pos, Transform? parent = null)
+    {
+        var go = new GameObject(name);
+        if (parent != null) go.transform.SetParent(parent, false);
+        go.transform.position = pos;
+        return go.transform;
+    }
+
     /// <summary>A zone of the floor with one course node.</summary>
     public static LG_Zone Zone(int alias, LG_LayerType layer = LG_LayerType.MainLayer)
     {
