@@ -34,11 +34,21 @@ public static class GameHost
         PlayerManager.PlayerAgentsInLevel.Clear();
         PlayerManager.PlayerAgentsInLevel.Add(LocalPlayer);
 
+        var hud = new GameObject("PlayerLayer").AddComponent<PlayerGuiLayer>();
+        hud.m_wardenIntel = hud.gameObject.AddComponent<PUI_WardenIntel>();
+        hud.m_objectiveTimer = hud.gameObject.AddComponent<PUI_ObjectiveTimer>();
+        GuiManager.PlayerLayer = hud;
+
         RundownManager.ActiveExpedition = new ExpeditionInTierData();
         GameStateManager.CurrentStateName = eGameStateName.InLevel;
     }
 
-    public static void BuildDone() => LevelAPI.RaiseBuildDone();
+    /// <summary>The level build: the factory's build batches (the stand-in level is built in one), then build-done.</summary>
+    public static void BuildDone()
+    {
+        LevelAPI.RaiseAfterBuildBatch(1);
+        LevelAPI.RaiseBuildDone();
+    }
     public static void EnterLevel() => LevelAPI.RaiseEnterLevel();
     public static void Cleanup() => LevelAPI.RaiseLevelCleanup();
 

@@ -146,11 +146,9 @@ public class Jobs01Tests
         Assert.NotNull(fx);
         Assert.True(fx.enabled);
         GameHost.Frames(12);
-        FrameLoop.Render(cam);
         Assert.True(fx.enabled);
         GameHost.Frames(30);
-        FrameLoop.Render(cam);
-        Assert.False(fx.enabled);                    // switched itself off after the tear
+        Assert.False(fx.enabled);                    // the camera's render switched it off after the tear
         GameHost.Cleanup();
     }
 
@@ -258,7 +256,11 @@ public class Jobs01Tests
     public void J10_ChargerDock_AdoptsGeneratorAndEventUnlocks()
     {
         Level.Fresh();
-        Level.Cfg("ChargerDock.json", """{"Docks":[{"Name":"D1","Position":{"x":5,"y":0,"z":0},"ItemPose":null,"AlignShift":null,"SerialMode":"Keep","Cords":false}]}""");
+        Level.Cfg("ChargerDock.json", """{"Docks":[{"Name":"D1","Position":{"x":5,"y":0,"z":0},"ItemPose":null,"AlignShift":null,"SerialMode":"Keep","Cords":false,"OnInsertEvents":{"Block":9010,"List":"EventsOnActivate"}}]}""");
+        var events = new GameData.WardenObjectiveDataBlock { persistentID = 9010 };
+        events.EventsOnActivate.Add(new GameData.WardenObjectiveEventData { Type = (GameData.eWardenObjectiveEventType)8661, Count = 10, Enabled = true });
+        GameData.WardenObjectiveDataBlock.AddBlock(events);
+        WorldEventManager.SetCondition(10, false);
         GameHost.Cleanup();                          // level end reloads ChargerDock.json
         try
         {
@@ -277,9 +279,17 @@ public class Jobs01Tests
             gen.AttemptPowerCellRemove(SNetwork.SNet.LocalPlayer, null!);
             Assert.Equal(ePowerGeneratorStatus.UnPowered, gen.m_currentState.status);
             Assert.True(gen.m_canTakePowerCell);
+
+            // the game's insert path: the dock's own cell (item 10003) runs its insert events
+            var cell = new GameObject("Cell").AddComponent<Item>();
+            cell.ItemDataBlock = new GameData.ItemDataBlock { persistentID = 10003 };
+            gen.AttemptPowerCellInsert(SNetwork.SNet.LocalPlayer, cell);
+            Assert.Contains("DOCK 'D1' 꽂기 이벤트 1개 실행 (블록 9010 EventsOnActivate)", Game.Log);
+            Assert.True(WorldEventManager.GetCondition(10));
         }
         finally
         {
+            WorldEventManager.SetCondition(10, false);
             File.Delete(Path.Combine(Level.CfgDir, "ChargerDock.json"));
             GameHost.Cleanup();                      // drop the loaded docks for later tests
         }

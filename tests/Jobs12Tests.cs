@@ -195,13 +195,30 @@ public class Jobs12Tests
         GameData.WardenObjectiveDataBlock.AddBlock(events);
         WorldEventManager.SetCondition(17, false);
         Level.Cfg("EndingSequence.json", "{ \"Zone\": 14, \"Puzzle\": 9017, \"EventsBlock\": 9117, \"FinalPos\": { \"x\": 10, \"y\": 0, \"z\": 0 } }");
-        Level.Cfg("FinaleWaves.json", "{ \"Enabled\": true, \"Music\": true, \"Timed\": [], \"AfterZone\": [], \"SpawnPoints\": {} }");
+        Level.Cfg("FinaleWaves.json", "{ \"Enabled\": true, \"Music\": true, \"AfterZone\": [], "
+            + "\"Timed\": [ { \"At\": 0, \"Enemy\": 33, \"Count\": 2, \"Points\": \"Gate\" } ], \"SpawnPoints\": { \"Gate\": [ [20, 0, 5], [22, 0, 5] ] } }");
+        GameData.EnemyDataBlock.AddBlock(new GameData.EnemyDataBlock { persistentID = 33 });
+        // The floor's one tile holds a voxel pillar under each spawn point, in the zone's node cluster.
+        var dim = Builder.CurrentFloor.MainDimension;
+        dim.Grid = new LG_Grid(1, 1, 64f, Vector3.zero);
+        var geo = new GameObject("Geo").AddComponent<LG_Geomorph>();
+        geo.m_nodeVolume = geo.gameObject.AddComponent<AIG_GeomorphNodeVolume>();
+        geo.m_nodeVolume.m_voxelNodeVolume = new AIG_VoxelNodeVolume { m_countX = 64, m_countZ = 64, m_pillars = new AIG_VoxelNodePillar[64, 64] };
+        dim.Grid.GetCell(0, 0).m_grouping = new LG_Tile { m_geoRoot = geo };
+        var cluster = new AIG_NodeCluster { m_courseNode = zone.m_courseNodes[0] };
+        foreach (var x in new[] { 20, 22 })
+            (geo.m_nodeVolume.m_voxelNodeVolume.m_pillars[x, 5] = new AIG_VoxelNodePillar()).m_nodes.Add(new AIG_VoxelNode { Position = new Vector3(x, 0, 5), ClusterID = cluster.ID });
         GameHost.BuildDone();
         var scan = area.GetComponentInChildren<ChainedPuzzles.ChainedPuzzleInstance>();
         Assert.Equal(new Vector3(10, 0, 0), scan.m_chainedPuzzleCores[1].transform.position);
         GameHost.WardenEvent(8669, e => e.Enabled = true);
         Assert.True(scan.IsActive);
         Assert.True(Mastermind.HasSurvivalWaveSituation);
+        GameHost.Frames(3);
+        var made = UnityEngine.Object.FindObjectsOfType<EnemyAgent>();
+        Assert.All(made, en => Assert.Equal(33u, en.EnemyDataID));
+        Assert.Equal(new[] { 20f, 22f }, made.Select(en => en.Position.x).OrderBy(x => x));
+        Assert.All(made, en => Assert.Same(zone.m_courseNodes[0], en.CourseNode));
         GameHost.WardenEvent(8669, e => e.Enabled = false);
         GameHost.Frames(15);
         Assert.True(scan.IsSolved);
@@ -255,7 +272,11 @@ public class Jobs12Tests
         foreach (var sc in scans) sc.AttemptInteract(ChainedPuzzles.eChainedPuzzleInteraction.Solve);
         GameHost.Frames(2);
         Assert.All(extras, t => Assert.True(t.m_interfaceScreen.activeSelf));
-        foreach (var room in new[] { "a", "b" }) GameHost.WardenEvent(8667, e => { e.WorldEventObjectFilter = room; e.Count = 1; });
+        var timer = GuiManager.PlayerLayer.m_objectiveTimer;
+        GameHost.WardenEvent(8667, e => { e.WorldEventObjectFilter = "a"; e.Count = 1; });
+        Assert.True(timer.TimerActive);              // the first side's input starts the sync window on the HUD
+        GameHost.WardenEvent(8667, e => { e.WorldEventObjectFilter = "b"; e.Count = 1; });
+        Assert.False(timer.TimerActive);
         Assert.Contains("TWIN 동기화 1회 완료 - 끝", Game.Log);
         Assert.All(extras, t => Assert.False(t.m_interfaceScreen.activeSelf));
         Assert.True(WorldEventManager.GetCondition(15));

@@ -195,9 +195,7 @@ public class Jobs22Tests
     public void J30_EnemySpawnIntel_ShowsIntelOnListedSpawnWithCooldown()
     {
         Level.Fresh();
-        var hud = new GameObject("Hud").AddComponent<PlayerGuiLayer>();
-        hud.m_wardenIntel = hud.gameObject.AddComponent<PUI_WardenIntel>();
-        GuiManager.PlayerLayer = hud;
+        var hud = GuiManager.PlayerLayer;            // the host's HUD
         GameData.EnemyDataBlock.AddBlock(new GameData.EnemyDataBlock { persistentID = 20 });
         GameData.EnemyDataBlock.AddBlock(new GameData.EnemyDataBlock { persistentID = 21 });
         Level.Cfg("EnemySpawnIntel.json", "{\"Rules\":[{\"EnemyIDs\":[20],\"WardenIntel\":\"Chargers incoming\",\"Cooldown\":5}]}");
@@ -210,7 +208,6 @@ public class Jobs22Tests
         Level.Enemy(z, AgentMode.Agressive, id: 20);
         Assert.Equal(new[] { "Chargers incoming" }, hud.m_wardenIntel.ShownMessages);
         Assert.Contains("EnemySpawnIntel: enemy 20 spawned -> intel", Game.Log);
-        GuiManager.PlayerLayer = null!;
         GameHost.Cleanup();
     }
 
@@ -325,7 +322,8 @@ public class Jobs22Tests
         Level.Cfg("EnemyCharge.json", "{\"Rules\":[{\"Name\":\"ram\",\"EnemyIDs\":[70],\"FirstDelay\":0,\"StartChance\":1,\"WindupTime\":0.3,\"AimLockTime\":0.1,\"Damage\":5,\"Cooldown\":100}]}");
         var go = new GameObject("Charger");
         go.AddComponent<Animator>();
-        var en = Level.Enemy(Level.Zone(1), AgentMode.Agressive, new Vector3(0, 0, 10), 70, go);
+        var zone = Level.Zone(1);
+        var en = Level.Enemy(zone, AgentMode.Agressive, new Vector3(0, 0, 10), 70, go);
         en.AI.Target = new AgentTarget { m_agent = GameHost.LocalPlayer };
         GameHost.Frames(150);
         Assert.Contains("CHARGE ram #" + en.GlobalID + " windup at (0.0,0.0,10.0), target slot 0 10.0 m away", Game.Log);
@@ -333,6 +331,17 @@ public class Jobs22Tests
         Assert.Contains("rammed player slot 0: 5 damage", Game.Log);
         Assert.Equal(20f, pd.Health);
         Assert.True(en.Position.z < -10f);
+
+        // the default test key (RightBracket=1045) spawns its enemy 9 m ahead of the player, in the player's node
+        GameData.EnemyDataBlock.AddBlock(new GameData.EnemyDataBlock { persistentID = 1045 });
+        GameHost.LocalPlayer.CourseNode = zone.m_courseNodes[0];
+        Input.Press(KeyCode.RightBracket);
+        GameHost.Frames(1);
+        Input.Release(KeyCode.RightBracket);
+        Assert.Contains("CHARGE test spawn: enemy 1045 at (0.0,0.0,9.0) (player's node) -> ok", Game.Log);
+        var made = UnityEngine.Object.FindObjectsOfType<EnemyAgent>().Single(e => e != en);
+        Assert.Equal((1045u, new Vector3(0, 0, 9)), (made.EnemyDataID, made.Position));
+        Assert.Same(zone.m_courseNodes[0], made.CourseNode);
         GameHost.Cleanup();
     }
 }

@@ -42,19 +42,11 @@ public class Jobs36Tests
         finally { File.Delete(Path.Combine(scan, "j36.json")); GameHost.Cleanup(); }
     }
 
-    private static PUI_WardenIntel Hud()
-    {
-        var layer = new GameObject("PlayerLayer").AddComponent<PlayerGuiLayer>();
-        layer.m_wardenIntel = layer.gameObject.AddComponent<PUI_WardenIntel>();
-        GuiManager.PlayerLayer = layer;
-        return layer.m_wardenIntel;
-    }
-
     [Fact]
     public void J37_SentryIntel_StartFiringShowsIntelOncePerCooldown()
     {
         Level.Fresh();
-        var hud = Hud();
+        var hud = GuiManager.PlayerLayer.m_wardenIntel;   // the host's HUD
         Level.Cfg("SentryIntel.json", "{\"Rules\":[{\"LevelLayout\":999,\"WardenIntel\":\"Other level\"},"
             + "{\"ArchetypeIDs\":[7],\"WardenIntel\":\"Sentry online\",\"Cooldown\":60}]}");
         GameHost.EnterLevel();
@@ -384,7 +376,7 @@ public class Jobs36Tests
     public void J48_AreaIntel_PlayerEnteringZoneGetsIntelAndMarker()
     {
         Level.Fresh();
-        var hud = Hud();
+        var hud = GuiManager.PlayerLayer.m_wardenIntel;   // the host's HUD
         var nav = Make<NavMarkerLayer>("NavLayer", Vector3.zero);
         GuiManager.NavMarkerLayer = nav;
         var z4 = Zone(4);

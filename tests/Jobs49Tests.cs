@@ -88,6 +88,7 @@ public class Jobs49Tests
         GameHost.BuildDone();
         Assert.Same(tile, dim.Grid.GetCell(1, 0).m_grouping);
         Assert.Contains("adopted 1, own 1, other tile 0, failed 0", Game.Log);
+        Assert.Contains($"CLUSTERFIX (after batch 1) ZONE 0 : node cluster {cluster.ID} (1 nodes) had no course node -> linked", Game.Log);
         Assert.Same(cn, cluster.CourseNode);
         Assert.Same(vol, cluster.m_nodeVolume);
         Assert.Contains(cluster, vol.m_nodeClusters);

@@ -169,6 +169,9 @@ public class Jobs63Tests
         }
         Assert.Equal(2, WorldEventAnimControl.NadirClear.Downs);
         Assert.Contains("NADIRCLEAR down #2: Player (slot 0)", Game.Log);
+        // LocalProgression's clear check: a clean clear is withheld past FailAt downs
+        Assert.False(LocalProgression.LocalProgressionManager.AllSectorCompletedWithoutBoosterAndCheckpoint(true, true, true, false, false));
+        Assert.Contains("NADIRCLEAR clear without booster/checkpoint, but 2 downs (>= 2) -> NADIR not recorded", Game.Log);
         // another level layout: not counted
         RundownManager.ActiveExpedition.LevelLayoutData = 13;
         GameHost.BuildDone();

@@ -155,7 +155,6 @@ public class Jobs81Tests
         var pass = cam.gameObject.AddComponent<UI_Pass>();
         pass.Camera = cam;
         UI_Core.UIPassHUD = pass;
-        GuiManager.PlayerLayer = Make<PlayerGuiLayer>("PlayerLayer");
         var inv = Make<PUI_Inventory>("Inventory", null, new Vector3(3, 3, 10));
         GuiManager.PlayerLayer.Inventory = inv;
         Box("WeaponIcon", inv.transform, new Vector3(3, 3, 10));
@@ -209,6 +208,17 @@ public class Jobs81Tests
         foreach (var (x, gate) in new[] { (1f, false), (2f, false), (7f, false), (10f, true) })
             cluster.m_nodes.Add(new AIG_INode { Position = new Vector3(x, 0, 1), BelongsToGate = gate });
         zone.m_courseNodes.Add(new AIG_CourseNode { m_zone = zone, m_area = area, m_nodeCluster = cluster });
+        area.m_zone = zone;
+        ChainedPuzzles.ChainedPuzzleManager.Current = new();
+        var alarm = new ChainedPuzzleDataBlock { persistentID = 9090, PublicAlarmName = "Class S" };
+        alarm.ChainedPuzzle.Add(new ChainedPuzzleComponent());
+        alarm.ChainedPuzzle.Add(new ChainedPuzzleComponent());
+        GameDataBlockBase<ChainedPuzzleDataBlock>.AddBlock(alarm);
+        ChainedPuzzles.ChainedPuzzleManager.CreatePuzzleInstance(9090, area, new Vector3(2, 0, 1), area.transform);
+        var cell = Make<CarryItemPickup_Core>("Cell", null, new Vector3(4, 0, 2));
+        cell.PublicName = "Cell";
+        cell.ItemDataBlock = new ItemDataBlock { persistentID = 131 };
+        cell.SpawnNode = zone.m_courseNodes[0];
         var file = Path.Combine(BepInEx.Paths.BepInExRootPath, "NavDump_ZONE_3.txt");
         File.Delete(file);
         GameHost.EnterLevel();
@@ -218,6 +228,8 @@ public class Jobs81Tests
         var lines = File.ReadAllLines(file);
         Assert.Equal(new[] { "Area_B\t1.00\t0.00\t1.00", "Area_B\t7.00\t0.00\t1.00" }, lines.Skip(1));
         Assert.True(File.Exists(Path.Combine(BepInEx.Paths.BepInExRootPath, "NavProbe.txt")));
+        Assert.Contains("CPDUMP #0 ZONE 3 MainLayer 'Class S' core 1 Bioscan SPO Index 2 pos 2.0,0.0,1.0", Game.Log);
+        Assert.Contains("BIGPICKDUMP #1 'Cell' item 131 ZONE 3 pos 4.0,0.0,2.0", Game.Log);
         File.Delete(file);
     }
 

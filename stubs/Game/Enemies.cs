@@ -237,7 +237,8 @@ namespace Enemies
     /// <summary>Makes enemies: instantiates the prefab of an enemy id and sets it up.</summary>
     public partial class EnemyAllocator : Il2CppSystem.Object
     {
-        public static EnemyAllocator Current;
+        /// <summary>The game always has one allocator.</summary>
+        public static EnemyAllocator Current = new();
 
         public EnemyAgent SpawnEnemy(uint persistantID, AIG_CourseNode courseNode, AgentMode mode, Vector3 position, Quaternion rotation, EnemyGroup group = null, int placementIndex = -1)
         {
@@ -251,11 +252,26 @@ namespace Enemies
         }
     }
 
-    /// <summary>The enemy prefabs by enemy id, registered by the host.</summary>
+    /// <summary>The enemy prefabs by enemy id, made from the level's enemy data blocks (kept under an inactive root, out of the scene).</summary>
     public partial class EnemyPrefabManager : Il2CppSystem.Object
     {
         private static readonly System.Collections.Generic.Dictionary<uint, GameObject> s_prefabs = new();
-        public static GameObject GetEnemyPrefab(uint persistentID) => s_prefabs.TryGetValue(persistentID, out var p) ? p : null;
+        private static GameObject s_root;
+
+        public static GameObject GetEnemyPrefab(uint persistentID)
+        {
+            if (s_prefabs.TryGetValue(persistentID, out var p) && p) return p;
+            var block = EnemyDataBlock.GetBlock(persistentID);
+            if (block == null) return null;
+            if (!s_root) { s_root = new GameObject("EnemyPrefabs"); s_root.SetActive(false); UnityEngine.Object.DontDestroyOnLoad(s_root); }
+            p = new GameObject(string.IsNullOrEmpty(block.name) ? "Enemy_" + persistentID : block.name);
+            p.transform.SetParent(s_root.transform, false);
+            p.AddComponent<EnemyAgent>();
+            p.AddComponent<EnemyAI>();
+            p.AddComponent<EnemyLocomotion>();
+            p.AddComponent<Dam_EnemyDamageBase>();
+            return s_prefabs[persistentID] = p;
+        }
     }
 
     /// <summary>A group of enemies spawned together (a wave's group or a sleeping pack).</summary>

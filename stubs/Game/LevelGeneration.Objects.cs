@@ -167,11 +167,12 @@ namespace LevelGeneration
 
         public void SetCanTakePowerCell(bool canTake) => m_canTakePowerCell = canTake;
 
-        /// <summary>Powers the generator if it takes a cell (the item's network data is left empty: Item has no pItemData here).</summary>
+        /// <summary>Powers the generator if it takes a cell; the state carries the inserted item's id.</summary>
         public void AttemptPowerCellInsert(SNet_Player player, Item itemInInventory)
         {
             if (!m_canTakePowerCell || m_currentState.status == ePowerGeneratorStatus.Powered) return;
-            SyncStatusChanged(new pPowerGeneratorState { status = ePowerGeneratorStatus.Powered }, false);
+            var item = new pItemData { itemID_gearCRC = itemInInventory != null && itemInInventory.ItemDataBlock != null ? itemInInventory.ItemDataBlock.persistentID : 0u };
+            SyncStatusChanged(new pPowerGeneratorState { status = ePowerGeneratorStatus.Powered, itemDataThatChangedTheState = item }, false);
         }
 
         public void AttemptPowerCellRemove(SNet_Player player, Item itemInLevel)

@@ -1,4 +1,4 @@
-// Stand-in for the LocalProgression mod, found by type name: the sector counter that sums a rundown tier's cleared expeditions.
+// Stand-in for the LocalProgression mod, found by type name: the sector counter that sums a rundown tier's cleared expeditions, and whether a clear counts as one without booster and checkpoint.
 using GameData;
 
 namespace LocalProgression
@@ -17,5 +17,9 @@ namespace LocalProgression
             foreach (var e in list) if (e != null && e.Enabled) n++;
             return n;
         }
+
+        /// <summary>Whether a clear is recorded as a clear of every sector with no booster and no checkpoint used.</summary>
+        public static bool AllSectorCompletedWithoutBoosterAndCheckpoint(bool mainLayer, bool secondaryLayer, bool thirdLayer, bool boosterUsed, bool checkpointUsed)
+            => mainLayer && secondaryLayer && thirdLayer && !boosterUsed && !checkpointUsed;
     }
 }

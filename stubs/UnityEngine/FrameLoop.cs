@@ -42,7 +42,7 @@ namespace UnityEngine
         private static IEnumerable<Behaviour> Running()
             => Object.s_live.OfType<Behaviour>().ToArray().Where(b => !b.m_destroyed && b.isActiveAndEnabled);
 
-        /// <summary>One frame: time advances, then Start, Update, coroutines, LateUpdate.</summary>
+        /// <summary>One frame: time advances, then Start, Update, coroutines, LateUpdate, and each enabled camera renders.</summary>
         public static void Frame(float deltaTime)
         {
             Time.Advance(deltaTime);
@@ -51,6 +51,7 @@ namespace UnityEngine
             RunCoroutines();
             RunInvokes();
             foreach (var b in Running()) if (b.m_started) Send(b, "LateUpdate");
+            foreach (var cam in Running().OfType<Camera>()) Render(cam);
             Input.EndFrame();
         }
 
