@@ -149,9 +149,9 @@ public class Jobs22Tests
         for (int i = 0; i < 800; i++) w.Write((short)(i % 50 * 300));
         Level.Cfg("shot.wav", "");
         File.WriteAllBytes(Path.Combine(Level.CfgDir, "shot.wav"), ms.ToArray());
-        Level.Cfg("WeaponWav.json", "{\"Rules\":[{\"Name\":\"rifle\",\"ArchetypeIDs\":[9],\"File\":\"shot.wav\",\"Reverb\":0,\"MuffleHz\":0}]}");
+        Level.Cfg("WeaponWav.json", "{\"Rules\":[{\"Name\":\"rifle\",\"ArchetypeIDs\":[9],\"File\":\"shot.wav\",\"Reverb\":0.5,\"MuffleHz\":1400}]}");
         GameHost.Frames(70);
-        Assert.Contains("WEAPONWAV 'rifle': shot.wav 0.10 s, 1 ch, 8000 Hz", Game.Log);
+        Assert.Contains("WEAPONWAV 'rifle': shot.wav 1.40 s, 1 ch, 8000 Hz", Game.Log);   // 0.1 s shot with the reverb wash baked in
         var gun = new GameObject("Rifle").AddComponent<Gear.BulletWeapon>();
         gun.ArchetypeData = new GameData.ArchetypeDataBlock { persistentID = 9 };
         gun.m_clip = 5;
@@ -159,9 +159,10 @@ public class Jobs22Tests
         var voices = GameObject.Find("Bridetia_WeaponWav").GetComponentsInChildren<AudioSource>();
         Assert.Equal(8, voices.Length);
         Assert.Single(voices, v => v.isPlaying);
+        Assert.All(voices, v => Assert.False(v.GetComponent<AudioReverbFilter>().enabled));   // not a second time on the voice
         Assert.Contains("WEAPONWAV shot 'rifle' archetype 9 own", Game.Log);
         gun.ArchetypeData = new GameData.ArchetypeDataBlock { persistentID = 10 };
-        GameHost.Frames(10);
+        GameHost.Frames(90);
         gun.Fire();
         Assert.DoesNotContain(voices, v => v.isPlaying);
     }

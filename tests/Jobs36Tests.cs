@@ -199,7 +199,7 @@ public class Jobs36Tests
     public void J41_GlassShaderSwap_AreaSetupSwapsGlassShaderOnClone()
     {
         Level.Fresh();
-        using var cfg = new LoadCfg("GlassShaderSwap.json", "{\"Rules\":[{\"Geomorph\":\"geo_glass\",\"Material\":\"J41_Glass\",\"Shader\":\"GTFO/Glass\"}]}",
+        using var cfg = new LoadCfg("GlassShaderSwap.json", "{\"Rules\":[{\"Geomorph\":\"geo_glass\",\"Material\":\"J41_Glass\",\"Shader\":\"Level/Glass\"}]}",
             WorldEventAnimControl.GlassShaderSwap.Reload);
         var geo = Make<LG_Geomorph>("geo_glass(Clone)", Vector3.zero);
         var area = Make<LG_Area>("Area A", Vector3.zero, geo.transform);
@@ -211,7 +211,7 @@ public class Jobs36Tests
         area.Setup();
 
         var clone = r1.sharedMaterials[0];
-        Assert.Equal("GTFO/Glass", clone.shader.name);
+        Assert.Equal("Level/Glass", clone.shader.name);
         Assert.Equal(3000, clone.renderQueue);
         Assert.Same(clone, r2.sharedMaterials[0]);
         Assert.Same(wall, r1.sharedMaterials[1]);
@@ -250,7 +250,7 @@ public class Jobs36Tests
     {
         Level.Fresh();
         using var cfg = new LoadCfg("MaterialRelink.json", "{\"Geomorphs\":[\"geo_pink\"]}", WorldEventAnimControl.MaterialRelink.Reload);
-        var good = new Material(Shader.Find("GTFO/Standard")) { name = "J43_Wall" };
+        var good = new Material(Shader.Find("Level/Standard")) { name = "J43_Wall" };
         var geo = Make<LG_Geomorph>("geo_pink(Clone)", Vector3.zero);
         var area = Make<LG_Area>("Area A", Vector3.zero, geo.transform);
         var err = Shader.Find("Hidden/InternalErrorShader");

@@ -379,8 +379,8 @@ public class Jobs49Tests
     {
         Level.Fresh();
         Material Mat(string name, string shader) => new(Shader.Find(shader)) { name = name };
-        var floorGame = Mat("floor_concrete", "GTFO/Standard");
-        var water = Mat("service_water_plane_2x2", "GTFO/Water");
+        var floorGame = Mat("floor_concrete", "Level/Standard");
+        var water = Mat("service_water_plane_2x2", "Level/Water");
         water.SetTexture("_MainTex", null);
         water.SetColor("_Color", Color.blue);
         var floor = Mat("floor_concrete", "Bundle/T5Std");

@@ -281,7 +281,7 @@ public class Jobs63Tests
     }
 
     [Fact]
-    public void J78_LegacyTargetGuard_SkipsTrackingOnNulls()
+    public void J78_LegacyTargetGuard_SkipsIncompleteCallsAndPassesCompleteOnes()
     {
         Level.Fresh();
         GameHost.BuildDone();
@@ -290,6 +290,20 @@ public class Jobs63Tests
         // a navigation without owner: LEGACY would throw, the guard skips it
         LEGACY.LegacyOverride.Patches.PrioritizeEnemyTargeting.UpdateTracking(new Enemies.EnemyCourseNavigation());
         Assert.Contains("LegacyTargetGuard: 빈 값이라 LEGACY 적 추적 건너뜀", Game.Log);
+        // complete data goes through: LEGACY turns the enemy to the living player in its own node
+        var here = Level.Zone(1).m_courseNodes[0];
+        var nav = Level.Enemy(here.m_zone, Agents.AgentMode.Agressive).AI.m_courseNavigation;
+        var far = new GameObject("Far").AddComponent<Player.PlayerAgent>();
+        far.CourseNode = Level.Zone(2).m_courseNodes[0];
+        nav.m_targetRef = new Agents.AgentTarget { m_agent = far };
+        GameHost.LocalPlayer.CourseNode = here;
+        LEGACY.LegacyOverride.Patches.PrioritizeEnemyTargeting.UpdateTracking(nav);
+        Assert.Same(GameHost.LocalPlayer, nav.m_targetRef.m_agent);
+        // a target without a course node is incomplete: skipped, the target stays
+        far.CourseNode = null!;
+        nav.m_targetRef.m_agent = far;
+        LEGACY.LegacyOverride.Patches.PrioritizeEnemyTargeting.UpdateTracking(nav);
+        Assert.Same(far, nav.m_targetRef.m_agent);
     }
 
     [Fact]

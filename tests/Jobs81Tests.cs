@@ -370,6 +370,8 @@ public class Jobs81Tests
             Assert.Contains("PERFLAB bogus -> unknown command", Game.Log);
             Assert.Matches(@"PERFLAB measure -> \d+ frames, avg 200\.00 ms", Game.Log);
             Assert.Contains("PERFLAB shot -> ", Game.Log);
+            Assert.True(Il2CppInterop.Runtime.Injection.ClassInjector.IsTypeRegisteredInIl2Cpp<WorldEventAnimControl.CamPin>());
+            Assert.NotNull(Camera.main.GetComponent<WorldEventAnimControl.CamPin>());
             Level.Enemy(Level.Zone(1), Agents.AgentMode.Agressive);
             Assert.Contains("SPAWNLOG enemy", Game.Log);
         }
@@ -381,7 +383,7 @@ public class Jobs81Tests
         var cp = new GameObject("CP_Bioscan_Checkpoint");
         Make<ChainedPuzzles.CP_Bioscan_Graphics>("Graphics", cp.transform).m_radius = 1f;
         Make<SkinnedMeshRenderer>("Ring", cp.transform.GetChild(0)).sharedMaterial = new Material(Shader.Find("Holo"));
-        Make<ChainedPuzzles.CP_PlayerScanner>("Scanner", cp.transform).m_playerIsCloseDistance = 6f;
+        Make<ChainedPuzzles.CP_PlayerScanner>("Scanner", cp.transform.GetChild(0)).m_playerIsCloseDistance = 6f;
         GTFO.API.AssetAPI.RegisterAsset(CheckpointSensorVisual.CheckpointVisual.CHECKPOINT_PREFAB, cp);
         var cs = new GameObject("CircleSensor");
         var gfx = new GameObject("Graphics");
@@ -411,6 +413,9 @@ public class Jobs81Tests
         Assert.False(holo.enabled);
         Assert.False(ring.enabled);
         Assert.False(zone.enabled);
+        GameHost.LocalPlayer.TeleportTo(new Vector3(10, 0, 0));
+        GameHost.Frames(10, 0.1f);
+        Assert.False(ring.enabled);                  // 8 m from the edge: past the vanilla 6 m (the 10 m fallback would show it)
         GameHost.LocalPlayer.TeleportTo(new Vector3(17, 0, 0));
         GameHost.Frames(10, 0.1f);
         Assert.True(ring.enabled);
@@ -439,5 +444,21 @@ public class Jobs81Tests
         Assert.Equal(new Color(0.05f, 0.05f, 0.05f, 1f), ring.material.GetColor("_EmissionColor"));
         ms.ResumeMoving();
         Assert.Equal(red, ring.material.GetColor("_EmissionColor"));
+
+        // a trigger that did not happen (another object's pointer) opens no gray window
+        GameHost.Frames(15, 0.1f);
+        Assert.False(group.TriggerSensor(GameHost.LocalPlayer.gameObject.Pointer));
+        ms.PauseMoving();
+        Assert.False(graphics.activeSelf);
+        ms.ResumeMoving();
+
+        // EOS rebuilds the groups from a changed sensor file: the rebuilt sensor's look still turns gray
+        var manager = EOSExt.SecuritySensor.SecuritySensorManager.Current;
+        typeof(EOSExt.SecuritySensor.SecuritySensorManager).GetMethod("FileChanged", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+            .Invoke(manager, new object?[] { null });
+        var rebuilt = manager.SensorGroups[0].MovableSensors[0];
+        Assert.True(manager.SensorGroups[0].TriggerSensor(rebuilt.movableGO.Pointer));
+        rebuilt.PauseMoving();
+        Assert.True(rebuilt.movableGO.transform.GetChild(0).gameObject.activeSelf);
     }
 }

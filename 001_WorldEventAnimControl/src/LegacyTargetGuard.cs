@@ -44,15 +44,15 @@ internal static class LegacyTargetGuard
     /// Returning false makes Harmony skip UpdateTracking. Any null it would read, or any exception
     /// while checking, skips it; only a full pass returns true.
     /// </summary>
-    private static bool Prefix(EnemyCourseNavigation __instance)
+    private static bool Prefix(EnemyCourseNavigation __0)
     {
         try
         {
-            if (__instance == null)
+            if (__0 == null)
             {
                 return Skip();
             }
-            EnemyAgent ea = __instance.m_owner;
+            EnemyAgent ea = __0.m_owner;
             if (ea == null || ea.CourseNode == null)
             {
                 return Skip();
@@ -62,7 +62,7 @@ internal static class LegacyTargetGuard
             {
                 return Skip();
             }
-            AgentTarget t = __instance.m_targetRef;
+            AgentTarget t = __0.m_targetRef;
             if (t == null || t.m_agent == null || t.m_agent.CourseNode == null)
             {
                 return Skip();

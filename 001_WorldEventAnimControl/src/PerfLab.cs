@@ -36,6 +36,7 @@ internal static class PerfLab
     // shot: the file waits one frame behind the pin
     private static string? s_shotFile;
     private static int s_shotFrame;
+    private static bool s_pinRegistered;
 
     internal static void Tick()
     {
@@ -192,7 +193,13 @@ internal static class PerfLab
     {
         var cam = Camera.main;
         if (cam == null) return "no camera";
-        var pin = cam.GetComponent<CamPin>() ?? cam.gameObject.AddComponent<CamPin>();
+        // CamPin is an injected type: registered with Il2Cpp once before AddComponent can use it.
+        if (!s_pinRegistered)
+        {
+            Il2CppInterop.Runtime.Injection.ClassInjector.RegisterTypeInIl2Cpp<CamPin>();
+            s_pinRegistered = true;
+        }
+        if (cam.GetComponent<CamPin>() == null) cam.gameObject.AddComponent<CamPin>();
         CamPin.Pos = cam.transform.position;
         CamPin.Rot = cam.transform.rotation;
         CamPin.On = true;

@@ -181,7 +181,6 @@ internal static partial class WeaponWav {
                 float gv = r.FollowGameVolume ? GameVolume() : 1f;
                 vol *= gv;
                 Sources();
-                SetReverb(r);
                 int i = s_cur;
                 var src = s_src[i];
                 // Shots rotate through the pool so overlapping shots do not cut each other off.

@@ -31,8 +31,13 @@ namespace CheckpointSensorVisual
 
         [HarmonyPatch(typeof(SensorGroup), nameof(SensorGroup.TriggerSensor))]
         [HarmonyPostfix]
-        private static void PostTriggerSensor(SensorGroup __instance, IntPtr __0)
+        private static void PostTriggerSensor(SensorGroup __instance, IntPtr __0, bool __result)
         {
+            if (!__result)
+            {
+                return;
+            }
+
             // The triggering sensor's own look names the group; without one the group's index is
             // used. Groups without any look are not sent.
             var look = DisabledLook.Of(__0);

@@ -21,8 +21,8 @@ namespace CheckpointSensorVisual
 
         internal static void ReloadSensorDefinitions()
         {
-            // Groups rebuilt from a changed file get new objects, so the old lookups are dropped.
-            DisabledLook.Clear();
+            // The old sensors' looks leave the group lookups as they are destroyed; the rebuilt
+            // sensors' looks were registered by the BuildSensorGroup postfix and stay.
             var manager = SecuritySensorManager.Current;
             if (manager == null)
             {

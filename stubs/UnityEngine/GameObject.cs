@@ -16,7 +16,7 @@ namespace UnityEngine
         {
             var native = s_live.OfType<GameObject>().FirstOrDefault(g => !ReferenceEquals(g, this) && g.Pointer == ptr);
             if (native == null) return;
-            s_live.Remove(this);
+            s_live.RemoveAt(s_live.FindLastIndex(o => ReferenceEquals(o, this)));   // not Remove: that finds the native, equal by pointer
             m_components = native.m_components;
             name = native.name;
         }
