@@ -62,12 +62,17 @@ namespace UnityEngine
                 if (!g.m_destroyed && g.transform.parent == null && !g.m_keepOnLoad) Object.Destroy(g);
         }
 
-        /// <summary>Camera messages for one rendered frame: OnPreCull, then OnRenderImage on the camera's components.</summary>
+        /// <summary>Camera messages for one rendered frame: OnPreCull, then OnRenderImage on the camera's components,
+        /// with the frame's source and destination taken from the temporary pool and given back after.</summary>
         public static void Render(Camera cam)
         {
             foreach (var b in cam.gameObject.m_components.OfType<Behaviour>().ToArray()) if (b.isActiveAndEnabled) Send(b, "OnPreCull");
+            var src = RenderTexture.GetTemporary(Screen.width, Screen.height, 0, RenderTextureFormat.Default);
+            var dst = RenderTexture.GetTemporary(Screen.width, Screen.height, 0, RenderTextureFormat.Default);
             foreach (var b in cam.gameObject.m_components.OfType<Behaviour>().ToArray())
-                if (b.isActiveAndEnabled) Send(b, "OnRenderImage", new RenderTexture(Screen.width, Screen.height, 0), new RenderTexture(Screen.width, Screen.height, 0));
+                if (b.isActiveAndEnabled) Send(b, "OnRenderImage", src, dst);
+            RenderTexture.ReleaseTemporary(src);
+            RenderTexture.ReleaseTemporary(dst);
         }
 
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator r)
