@@ -193,6 +193,43 @@ public class Jobs49Tests
     }
 
     [Fact]
+    public void J55_AreaNoResources_DisinfectionGoesToItsAreaAndBalancedAreaKeepsItsPacks()
+    {
+        Level.Fresh();
+        var zone = Level.Zone(3);
+        zone.m_courseNodes.Clear();
+        var nodes = new[] { "Area_A", "Area_B", "Area_C", "Area_D" }.Select(name =>
+        {
+            var n = new AIGraph.AIG_CourseNode { m_area = new GameObject(name).AddComponent<LG_Area>(), m_zone = zone };
+            zone.m_courseNodes.Add(n);
+            return n;
+        }).ToArray();
+        LG_DistributeResourceContainer Box(int node, eResourceContainerSpawnType type, params float[] packs)
+        {
+            var box = new LG_DistributeResourceContainer { m_assignedNode = nodes[node] };
+            foreach (float a in packs) box.m_packs.Add(new ResourceContainerSpawnData { m_type = type, m_ammo = a });
+            zone.DistributionData.ResourceContainerItems.m_itemQueue.Enqueue(box);
+            return box;
+        }
+        zone.DistributionData = new LG_ZoneDistribution();
+        var medB = Box(1, eResourceContainerSpawnType.Health, 1f);
+        var disB = Box(1, eResourceContainerSpawnType.PackDisinfection, 1f);
+        var medC = Box(2, eResourceContainerSpawnType.Health, 1f);
+        Box(3, eResourceContainerSpawnType.AmmoWeapon, 1f, 1f, 1f);
+        RundownManager.ActiveExpeditionBalanceData = new GameData.ExpeditionBalanceDataBlock { HealthPerZone = 1f, WeaponAmmoPerZone = 1f, ToolAmmoPerZone = 1f };
+        Level.Cfg("AreaNoResources.json", "{\"Rules\":[{\"Zone\":3,\"ExcludeAreas\":[\"A\"],\"DisinfectionOnlyIn\":[\"D\"],"
+            + "\"KeepPacks\":{\"B\":[1,0,0],\"C\":[0,0,0]}}]}");
+
+        new LG_PopulateFunctionMarkersInZoneJob { m_zone = zone }.Build();
+        Assert.Same(nodes[3], disB.m_assignedNode);   // not C, the least-filled overflow node
+        Assert.Equal(1f, medB.m_packs.Sum(p => p.m_ammo));   // C's leftover pack is not pushed into balanced B
+        Assert.Empty(medC.m_packs);
+        Assert.Contains("disinfection containers sent to D: 1", Game.Log);
+        RundownManager.ActiveExpeditionBalanceData = null!;
+        GameHost.Cleanup();
+    }
+
+    [Fact]
     public void J56_AreaDoorOpen_PlayerEnteringAreaOpensZoneSecurityDoor()
     {
         Level.Fresh();

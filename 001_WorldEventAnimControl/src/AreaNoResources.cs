@@ -502,10 +502,11 @@ internal static class AreaNoResources
                     return false;
                 }
                 string l = Letter(an.m_area);
-                // 소독팩이 든 보관함은 DisinfectionOnlyIn 밖 구역에 있으면 넘침 구역으로 보냄
+                // 소독팩이 든 보관함은 DisinfectionOnlyIn 밖 구역에 있으면 DisinfectionOnlyIn 구역으로 보냄
                 bool disOnly = false;
-                // A container holding PackDisinfection outside DisinfectionOnlyIn is moved
-                // whatever the cap is, and it does not use up a kept slot.
+                // A container holding PackDisinfection outside DisinfectionOnlyIn is moved to the
+                // least-filled DisinfectionOnlyIn node whatever the cap is, and it does not use up a
+                // kept slot. With no such node it stays.
                 if (rule.DisinfectionOnlyIn != null && rule.DisinfectionOnlyIn.Count > 0 && !rule.DisinfectionOnlyIn.Contains(l))
                 {
                     try
@@ -529,6 +530,7 @@ internal static class AreaNoResources
                     {
                     }
                 }
+                var dst = overflow;
                 if (!disOnly)
                 {
                     // 목표가 있는 구역만: 목표(cap)까지는 제자리에 남기고 나머지를 넘침 구역으로
@@ -547,10 +549,15 @@ internal static class AreaNoResources
                 }
                 else
                 {
+                    dst = allowed.Where(t => rule.DisinfectionOnlyIn!.Contains(Letter(t.m_area))).ToList();
+                    if (dst.Count == 0)
+                    {
+                        return false;
+                    }
                     disMoved++;
                 }
-                AIGraph.AIG_CourseNode best = overflow[0];
-                foreach (AIGraph.AIG_CourseNode t in overflow)
+                AIGraph.AIG_CourseNode best = dst[0];
+                foreach (AIGraph.AIG_CourseNode t in dst)
                 {
                     if (count[t.Pointer] < count[best.Pointer])
                     {
@@ -708,6 +715,7 @@ internal static class AreaNoResources
                                 {
                                     return $"메디 {U(0, a[0]):0.#} / 아모 {U(1, a[1]):0.#} / 툴 {U(2, a[2]):0.#}회분";
                                 }
+                                var doneL = new HashSet<string>();
                                 foreach (KeyValuePair<string, float[]> kv in rule.KeepPacks)
                                 {
                                     string L = kv.Key;
@@ -716,10 +724,11 @@ internal static class AreaNoResources
                                     {
                                         continue;
                                     }
-                                    // Other areas exclude L and every excluded area. Both lists
-                                    // use node assignments made by the moves above.
+                                    // Other areas exclude L, every excluded area and every area already
+                                    // balanced. Both lists use node assignments made by the moves above.
                                     var from = hrs.Where(c => Letter(c.m_assignedNode.m_area) == L).ToList();
-                                    var toc = hrs.Where(c => { string l = Letter(c.m_assignedNode.m_area); return l != L && !rule.ExcludeAreas.Contains(l); }).ToList();
+                                    var toc = hrs.Where(c => { string l = Letter(c.m_assignedNode.m_area); return l != L && !rule.ExcludeAreas.Contains(l) && !doneL.Contains(l); }).ToList();
+                                    doneL.Add(L);
                                     // With no container in L or none elsewhere there is nothing to
                                     // swap with, so this area is skipped and logged.
                                     if (from.Count == 0 || toc.Count == 0)
