@@ -318,4 +318,32 @@ public class Jobs12Tests
         GameHost.Cleanup();
         Assert.False(hud.activeSelf);
     }
+
+    [Fact]
+    public void J14_BridgeCollapse_DownedWhileFallingGetsTheCameraBack()
+    {
+        Level.Fresh();
+        var span = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        span.name = "Span";
+        span.transform.SetParent(new GameObject("geo_Bridge").AddComponent<LG_Geomorph>().transform, false);
+        var me = GameHost.LocalPlayer;
+        var loco = me.gameObject.AddComponent<Player.PlayerLocomotion>();
+        var cam = me.FPSCamera;
+        cam.HolderTransform = new GameObject("Holder").transform;
+        cam.SetNewPosOffset(new Vector3(0f, 1.6f, 0f));
+        Level.Cfg("BridgeCollapse.json", "{ \"Tile\": \"Bridge\", \"Groups\": [ { \"Name\": \"Span\", \"Angle\": 30 } ], "
+            + "\"TriggerMin\": { \"x\": -1, \"y\": -1, \"z\": -1 }, \"TriggerMax\": { \"x\": 1, \"y\": 3, \"z\": 1 }, "
+            + "\"BridgeMin\": { \"x\": -1, \"y\": -1, \"z\": -1 }, \"BridgeMax\": { \"x\": 1, \"y\": 3, \"z\": 1 }, "
+            + "\"ChuteTop\": { \"x\": 0, \"y\": -10, \"z\": 20 }, \"PreShake\": 0.1, \"WarpAt\": 0.2, \"FallLie\": { \"Enabled\": true } }");
+        GameHost.EnterLevel();
+        GameHost.Frames(90);
+        Assert.NotEqual(Quaternion.identity, cam.HolderTransform.localRotation);   // rolled while falling
+        Assert.Equal(0.45f, cam.m_posOffsetTarget.y);
+        loco.m_currentStateEnum = Player.PlayerLocomotion.PLOC_State.Downed;
+        GameHost.Frames(2);
+        Assert.Contains("BRIDGE 낙하 연출 중 다운됨", Game.Log);
+        Assert.Equal(Quaternion.identity, cam.HolderTransform.localRotation);
+        Assert.Equal(1.6f, cam.m_posOffsetTarget.y);
+        GameHost.Cleanup();
+    }
 }

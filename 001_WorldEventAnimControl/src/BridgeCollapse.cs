@@ -1079,6 +1079,7 @@ namespace WorldEventAnimControl
                 s_fallPlayer = null;
                 s_fallCam = null;
                 FallSoundStop("다운");
+                try { holder.localRotation = s_holderRot0; cam.SetNewPosOffset(s_camOffset0); } catch { }
                 try { cam.PlayerMoveEnabled = true; } catch { }
                 if (wasLying) { Injure(); Landed(p); }
                 SpeedScale(s_injured ? s_cfg.AfterFallMoveSpeed : 1f);
