@@ -139,6 +139,8 @@ internal static class CustomTileMats
         private static readonly List<Material> s_rotMats = new();
         private static readonly List<Material> s_fall = new();
         private static readonly List<Material> s_own = new();
+        // 이미 게임 셰이더를 넣은 우리 재질 (다음 패스에서 번들 셰이더로 보지 않는다)
+        private static readonly HashSet<IntPtr> s_given = new();
         private static DateTime s_cfgTime = DateTime.MinValue;
 
         /// <summary>
@@ -501,7 +503,7 @@ internal static class CustomTileMats
 
                 var wShaders = new HashSet<IntPtr>();
                 foreach (var m in ours.Values)
-                    if (m.shader != null && !m.shader.name.StartsWith("Warren/")) wShaders.Add(m.shader.Pointer);
+                    if (m.shader != null && !m.shader.name.StartsWith("Warren/") && !s_given.Contains(m.Pointer)) wShaders.Add(m.shader.Pointer);
                 var byName = new Dictionary<string, Material>();
                 int ws = 0;
                 foreach (var o in Resources.FindObjectsOfTypeAll(Il2CppType.Of<Material>()))
@@ -567,6 +569,7 @@ internal static class CustomTileMats
                         // shader's properties. The render queue is copied last so it ends as the
                         // source's value, whatever the shader assignment left.
                         mat.shader = src.shader;
+                        s_given.Add(kv.Key);
                         mat.CopyPropertiesFromMaterial(src);            // 텍스처, tiling/offset, 블렌드 속성까지 전부 옮김
                         mat.shaderKeywords = src.shaderKeywords;
                         mat.renderQueue = src.renderQueue;
