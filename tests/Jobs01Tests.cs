@@ -119,6 +119,23 @@ public class Jobs01Tests
     }
 
     [Fact]
+    public void J06_PenaltyRoulette_ImpactSoundPlaysAfterTheWarningLead()
+    {
+        Level.Fresh();
+        Level.Cfg("PenaltyRoulette.json", """{"Sets":[{"Name":"W","Interval":999,"Penalties":[{"Name":"Boom","PreSound":"warn","PreSoundLead":1,"SoundID":556,"Duration":0.5}]}]}""");
+        GameHost.WardenEvent(8658, e => { e.Enabled = true; e.WorldEventObjectFilter = "W"; });
+        GameHost.Frames(30);
+        Assert.Contains("PENALTY 'W' #1 → Boom", Game.Log);
+        Assert.DoesNotContain("LoopSound start 556", Game.Log);   // still the warning
+        GameHost.Frames(40);
+        Assert.Contains("LoopSound start 556", Game.Log);
+        Assert.DoesNotContain("LoopSound stop 556", Game.Log);
+        GameHost.Frames(40);
+        Assert.Contains("LoopSound stop 556", Game.Log);           // lead + Duration
+        GameHost.Cleanup();
+    }
+
+    [Fact]
     public void J06_PenaltyRoulette_MissingFileUnknownSetOrBrokenJson_NoRolls()
     {
         Level.Fresh();

@@ -142,10 +142,10 @@ internal static class PenaltyRoulette
         }
         if (p.SoundID != 0)
         {
-            // The impact sound plays at delay 0, not at lead. The volume is carried in the
+            // The impact sound plays at lead, together with the EMP. The volume is carried in the
             // Duration field of event 8653.
-            items.Add(Make(8653, d => { d.SoundID = p.SoundID; d.Duration = p.Volume; d.FogTransitionDuration = 0f; d.Delay = 0f; }));   // 즉시 재생
-            items.Add(Make(8654, d => { d.SoundID = p.SoundID; d.Delay = dur; }));         // 끝나면 정지
+            items.Add(Make(8653, d => { d.SoundID = p.SoundID; d.Duration = p.Volume; d.FogTransitionDuration = 0f; d.Delay = lead; }));   // 충격 시점 재생
+            items.Add(Make(8654, d => { d.SoundID = p.SoundID; d.Delay = lead + dur; }));         // 끝나면 정지
         }
         // A TearDuration of 0 or less falls back to the penalty duration.
         if (p.Tear)   // 콘솔 훼손(티어 B #7)
