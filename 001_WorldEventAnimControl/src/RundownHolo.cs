@@ -949,9 +949,12 @@ internal static class RundownHolo
 
         foreach (Pinned pin in s_pinned)
         {
-            // Icons are only written while the map moves.
+            // Icons are only written while the map moves; otherwise they get the game's pose back.
             if (!move)
-                break;
+            {
+                pin.Reset();
+                continue;
+            }
             if (pin.T == null || pin.L.M.T == null)
                 continue;
 
