@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace WorldEventAnimControl;
 
-// === 간격 룰렛 + 유도 지속 효과(티어 B #6).
+// === 간격 룰렛 + 유도 지속 효과.
 using Player;
 
 /// <summary>
@@ -30,7 +30,7 @@ internal static class PenaltyRoulette
         public string PreSound { get; set; } = "";       // 충격 전에 재생할 사운드(wwise 이벤트 이름)
         public float PreSoundLead { get; set; } = 2f;     // 충격 몇 초 전에 울릴지
         public uint SoundID { get; set; }                 // 충격 시점 사운드(0=없음)
-        public bool Tear { get; set; }                    // 콘솔 훼손(티어 B #7)
+        public bool Tear { get; set; }                    // 콘솔 훼손
         public float TearDuration { get; set; }           // 훼손 유지(0=Duration과 동일)
         public float TearDelay { get; set; }              // 훼손 시작 지연(초)
     }
@@ -39,7 +39,7 @@ internal static class PenaltyRoulette
         public string Name { get; set; } = "";
         public float Interval { get; set; } = 18f;
         public List<Penalty> Penalties { get; set; } = new();
-        public bool HudGlitch { get; set; }               // 총기 카운터 글리치(티어 C #15, 초기화종 동조)
+        public bool HudGlitch { get; set; }               // 총기 카운터 글리치(초기화종 동조)
     }
     class Config { public List<Set> Sets { get; set; } = new(); }
 
@@ -95,7 +95,7 @@ internal static class PenaltyRoulette
             // sequence, roll count and last pick.
             s_running[set.Name] = r;
             EntryPoint.L.LogInfo($"PENALTY 시작 '{set.Name}' 간격 {set.Interval:F1}s, 패널티 {set.Penalties.Count}개, 시드 {seed}");
-            if (set.HudGlitch) HudAmmoGlitch.Start(BridgeCollapse.GlitchDef());   // 초기화종 룬과 동조(#15)
+            if (set.HudGlitch) HudAmmoGlitch.Start(BridgeCollapse.GlitchDef());   // 초기화종 룬과 동조
         }
         catch (Exception ex) { EntryPoint.L.LogError($"PENALTY 실패: {ex.Message}"); }
     }
@@ -148,7 +148,7 @@ internal static class PenaltyRoulette
             items.Add(Make(8654, d => { d.SoundID = p.SoundID; d.Delay = lead + dur; }));         // 끝나면 정지
         }
         // A TearDuration of 0 or less falls back to the penalty duration.
-        if (p.Tear)   // 콘솔 훼손(티어 B #7)
+        if (p.Tear)   // 콘솔 훼손
             items.Add(Make(8659, d => { d.Enabled = true; d.Duration = p.TearDuration > 0 ? p.TearDuration : dur; d.Delay = Math.Max(0f, p.TearDelay); }));
         // A penalty with only a PreSound produces no events, so the call is skipped.
         if (items.Count > 0) WardenObjectiveManager.CheckAndExecuteEventsOnTrigger(items, GameData.eWardenObjectiveEventTrigger.None, true, 0f, (Il2CppStructArray<GameData.eWardenObjectiveEventType>)null);
