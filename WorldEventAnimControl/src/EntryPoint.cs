@@ -106,7 +106,7 @@ public class EntryPoint : BasePlugin
 
         // ---- persistent darkness ----------------------------------------------------------
         ExtendedWardenEvents.EOSWardenEventManager.Current.AddEventDefinition(
-            "PersistentDarkness", 8655, PersistentDarkness.OnEvent);
+            "PersistentDarkness", PersistentDarkness.EVENT_ID, PersistentDarkness.OnEvent);
         GTFO.API.LevelAPI.OnLevelCleanup += PersistentDarkness.Clear;
         // Tickers are added once and keep running across levels. Anything they hold per level must
         // be dropped by the matching Clear.
@@ -116,13 +116,13 @@ public class EntryPoint : BasePlugin
 
         // ---- screen overlays ----------------------------------------------------------------
         ExtendedWardenEvents.EOSWardenEventManager.Current.AddEventDefinition(
-            "ScreenOverlay", 8656, ScreenOverlay.OnEvent);
+            "ScreenOverlay", ScreenOverlay.EVENT_ID, ScreenOverlay.OnEvent);
         GTFO.API.LevelAPI.OnLevelCleanup += ScreenOverlay.Clear;
         AddComponent<ScreenOverlayTicker>();
 
         // ---- penalty roulette ---------------------------------------------------------------
         ExtendedWardenEvents.EOSWardenEventManager.Current.AddEventDefinition(
-            "PenaltyRoulette", 8658, PenaltyRoulette.OnEvent);
+            "PenaltyRoulette", PenaltyRoulette.EVENT_ID, PenaltyRoulette.OnEvent);
         GTFO.API.LevelAPI.OnLevelCleanup += PenaltyRoulette.Clear;
         // Test keys (TearTestKey): F7/Shift+F7 = brighten/darken the aimed light set,
         // Ctrl+F7 = exit elevator lower, F10/Shift+F10 = sirens, F9 = remove aimed siren,
@@ -133,11 +133,11 @@ public class EntryPoint : BasePlugin
 
         // ---- screen tear --------------------------------------------------------------------
         ExtendedWardenEvents.EOSWardenEventManager.Current.AddEventDefinition(
-            "ScreenTear", 8659, ScreenTear.OnEvent);
+            "ScreenTear", ScreenTear.EVENT_ID, ScreenTear.OnEvent);
 
         // ---- direct condition set -----------------------------------------------------------
         ExtendedWardenEvents.EOSWardenEventManager.Current.AddEventDefinition(
-            "SetConditionDirect", 8661, ConditionSet.OnEvent);
+            "SetConditionDirect", ConditionSet.EVENT_ID, ConditionSet.OnEvent);
         GTFO.API.LevelAPI.OnLevelCleanup += ScreenTear.Clear;
 
         // ---- flashlight trace (Debug.TraceFlashlight) ----------------------------------
@@ -287,14 +287,14 @@ public class EntryPoint : BasePlugin
         GTFO.API.LevelAPI.OnEnterLevel += LevelTimer.Wrap("ZoneDarkness.Setup", ZoneDarkness.Setup, false);
         // ZoneDarknessOn / ZoneDarknessRelease: manual lights-off event.
         ExtendedWardenEvents.EOSWardenEventManager.Current.AddEventDefinition(
-            "ZoneDarknessOn", 8664, ZoneDarkness.OnEvent);
+            "ZoneDarknessOn", ZoneDarkness.EVENT_ID, ZoneDarkness.OnEvent);
         ExtendedWardenEvents.EOSWardenEventManager.Current.AddEventDefinition(
-            "ZoneDarknessRelease", 8673, ZoneDarkness.OnReleaseEvent);
+            "ZoneDarknessRelease", ZoneDarkness.RELEASE_EVENT_ID, ZoneDarkness.OnReleaseEvent);
         GTFO.API.LevelAPI.OnLevelCleanup += ZoneDarkness.Clear;
         AddComponent<ZoneDarknessTicker>();
 
         ExtendedWardenEvents.EOSWardenEventManager.Current.AddEventDefinition(
-            "ForceCameraShake", 8657, ForceCameraShake.OnEvent);
+            "ForceCameraShake", ForceCameraShake.EVENT_ID, ForceCameraShake.OnEvent);
 
         // ---- bridge collapse ----------------------------------------------------------------
         harmony.PatchAll(typeof(BridgeCollapse));
@@ -305,29 +305,29 @@ public class EntryPoint : BasePlugin
             BridgeCollapse.OnBuildDone, true);
         GTFO.API.LevelAPI.OnLevelCleanup += BridgeCollapse.ClearScan;
         ExtendedWardenEvents.EOSWardenEventManager.Current.AddEventDefinition(
-            "BridgeScan", 8666, BridgeCollapse.OnScanEvent);
+            "BridgeScan", BridgeCollapse.SCAN_EVENT_ID, BridgeCollapse.OnScanEvent);
 
         // ---- twin sync ----------------------------------------------------------------------
         GTFO.API.LevelAPI.OnBuildDone += LevelTimer.Wrap("TwinSync.OnBuildDone", TwinSync.OnBuildDone, true);
         GTFO.API.LevelAPI.OnEnterLevel += LevelTimer.Wrap("TwinSync.OnEnterLevel", TwinSync.OnEnterLevel, false);
         GTFO.API.LevelAPI.OnLevelCleanup += TwinSync.Clear;
         ExtendedWardenEvents.EOSWardenEventManager.Current.AddEventDefinition(
-            "TwinSync", 8667, TwinSync.OnEvent);
+            "TwinSync", TwinSync.EVENT_ID, TwinSync.OnEvent);
         AddComponent<TwinSyncTicker>();
 
         // ---- exit scan ----------------------------------------------------------------------
         GTFO.API.LevelAPI.OnBuildDone += LevelTimer.Wrap("ExitScanS.OnBuildDone", ExitScanS.OnBuildDone, true);
         GTFO.API.LevelAPI.OnLevelCleanup += ExitScanS.Clear;
         ExtendedWardenEvents.EOSWardenEventManager.Current.AddEventDefinition(
-            "ExitScanS", 8668, ExitScanS.OnEvent);
+            "ExitScanS", ExitScanS.EVENT_ID, ExitScanS.OnEvent);
 
         // ---- extraction elevator / holo gate ----------------------------------------------
         ExtendedWardenEvents.EOSWardenEventManager.Current.AddEventDefinition(
-            "ExtractionElevator", 8665, ExtractionElevator.OnEvent);
+            "ExtractionElevator", ExtractionElevator.EVENT_ID, ExtractionElevator.OnEvent);
         GTFO.API.LevelAPI.OnEnterLevel += LevelTimer.Wrap("ExtractionElevator.Setup",
             ExtractionElevator.Setup, false);
         ExtendedWardenEvents.EOSWardenEventManager.Current.AddEventDefinition(
-            "HoloGate", 8670, HoloGate.OnEvent);
+            "HoloGate", HoloGate.EVENT_ID, HoloGate.OnEvent);
         GTFO.API.LevelAPI.OnEnterLevel += LevelTimer.Wrap("HoloGate.Setup", HoloGate.Setup, false);
         GTFO.API.LevelAPI.OnLevelCleanup += HoloGate.Clear;
         AddComponent<HoloGateTicker>();
@@ -351,7 +351,7 @@ public class EntryPoint : BasePlugin
         GTFO.API.LevelAPI.OnLevelCleanup += HudAmmoGlitch.Clear;
         AddComponent<HudAmmoGlitchTicker>();
         ExtendedWardenEvents.EOSWardenEventManager.Current.AddEventDefinition(
-            "EndingSequence", 8669, EndingSequence.OnEvent);
+            "EndingSequence", EndingSequence.EVENT_ID, EndingSequence.OnEvent);
         AddComponent<EndingSequenceTicker>();
 
         // ---- area intel ---------------------------------------------------------------------
@@ -361,7 +361,7 @@ public class EntryPoint : BasePlugin
 
         // ---- split fail ---------------------------------------------------------------------
         ExtendedWardenEvents.EOSWardenEventManager.Current.AddEventDefinition(
-            "SplitFail", 8672, SplitFail.OnEvent);
+            "SplitFail", SplitFail.EVENT_ID, SplitFail.OnEvent);
         harmony.PatchAll(typeof(SplitFail));
         GTFO.API.LevelAPI.OnLevelCleanup += SplitFail.Clear;
         AddComponent<SplitFailTicker>();
@@ -526,11 +526,11 @@ public class EntryPoint : BasePlugin
 
         harmony.PatchAll(typeof(ChargerDock));
         ExtendedWardenEvents.EOSWardenEventManager.Current.AddEventDefinition(
-            "ChargerDockRelease", 8662, ChargerDock.OnEvent);
+            "ChargerDockRelease", ChargerDock.EVENT_ID, ChargerDock.OnEvent);
         ExtendedWardenEvents.EOSWardenEventManager.Current.AddEventDefinition(
-            "HealAllPlayers", 8663, HealAll.OnEvent);
+            "HealAllPlayers", HealAll.EVENT_ID, HealAll.OnEvent);
         ExtendedWardenEvents.EOSWardenEventManager.Current.AddEventDefinition(
-            "RunEventList", 8671, RunEventList.OnEvent);
+            "RunEventList", RunEventList.EVENT_ID, RunEventList.OnEvent);
         HealAll.Register();
         GTFO.API.LevelAPI.OnLevelCleanup += HealAll.Clear;
         AddComponent<HealAllTicker>();
@@ -561,7 +561,7 @@ public class EntryPoint : BasePlugin
 
         // ---- siren prop ---------------------------------------------------------------------
         ExtendedWardenEvents.EOSWardenEventManager.Current.AddEventDefinition(
-            "SirenProp", 8660, SirenProp.OnEvent);
+            "SirenProp", SirenProp.EVENT_ID, SirenProp.OnEvent);
         GTFO.API.LevelAPI.OnBuildDone += LevelTimer.Wrap("SirenProp.Setup", SirenProp.Setup, true);
         GTFO.API.LevelAPI.OnLevelCleanup += SirenProp.Clear;
         AddComponent<SirenPropTicker>();

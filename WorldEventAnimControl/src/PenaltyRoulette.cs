@@ -144,12 +144,12 @@ internal static class PenaltyRoulette
         {
             // The impact sound plays at lead, together with the EMP. The volume is carried in the
             // Duration field of event 8653.
-            items.Add(Make(8653, d => { d.SoundID = p.SoundID; d.Duration = p.Volume; d.FogTransitionDuration = 0f; d.Delay = lead; }));   // 충격 시점 재생
-            items.Add(Make(8654, d => { d.SoundID = p.SoundID; d.Delay = lead + dur; }));         // 끝나면 정지
+            items.Add(Make(EntryPoint.LOOP_SOUND_START_ID, d => { d.SoundID = p.SoundID; d.Duration = p.Volume; d.FogTransitionDuration = 0f; d.Delay = lead; }));   // 충격 시점 재생
+            items.Add(Make(EntryPoint.LOOP_SOUND_STOP_ID, d => { d.SoundID = p.SoundID; d.Delay = lead + dur; }));         // 끝나면 정지
         }
         // A TearDuration of 0 or less falls back to the penalty duration.
         if (p.Tear)   // 콘솔 훼손
-            items.Add(Make(8659, d => { d.Enabled = true; d.Duration = p.TearDuration > 0 ? p.TearDuration : dur; d.Delay = Math.Max(0f, p.TearDelay); }));
+            items.Add(Make(ScreenTear.EVENT_ID, d => { d.Enabled = true; d.Duration = p.TearDuration > 0 ? p.TearDuration : dur; d.Delay = Math.Max(0f, p.TearDelay); }));
         // A penalty with only a PreSound produces no events, so the call is skipped.
         if (items.Count > 0) WardenObjectiveManager.CheckAndExecuteEventsOnTrigger(items, GameData.eWardenObjectiveEventTrigger.None, true, 0f, (Il2CppStructArray<GameData.eWardenObjectiveEventType>)null);
     }
