@@ -540,7 +540,7 @@ internal static class CheckpointVisual
         for (int s = 0; s < clone.subMeshCount; s++)
         {
             Il2CppStructArray<int> tris = clone.GetTriangles(s);
-            List<int> kept = new((int)tris.Length);
+            List<int> kept = new(tris.Length);
             // A trailing partial triangle, with fewer than 3 indices left, is dropped.
             for (int i = 0; i + 2 < tris.Length; i += 3)
             {

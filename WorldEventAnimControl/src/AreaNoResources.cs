@@ -209,7 +209,7 @@ internal static class AreaNoResources
         {
             {
                 // With no active expedition the layout is 0, so only layout-0 entries match.
-                uint layout = (uint)(RundownManager.ActiveExpedition?.LevelLayoutData ?? 0);
+                uint layout = RundownManager.ActiveExpedition?.LevelLayoutData ?? 0;
                 if (!File.Exists(ConfigPath))
                 {
                     return s_noMarkers;
@@ -253,7 +253,7 @@ internal static class AreaNoResources
         try
         {
             {
-                uint layout = (uint)(RundownManager.ActiveExpedition?.LevelLayoutData ?? 0);
+                uint layout = RundownManager.ActiveExpedition?.LevelLayoutData ?? 0;
                 if (!File.Exists(ConfigPath))
                 {
                     return s_rules;

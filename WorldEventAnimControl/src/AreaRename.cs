@@ -41,8 +41,7 @@ internal static class AreaRename
 
     private static List<ZoneRule> Rules()
     {
-        var ex = RundownManager.ActiveExpedition;
-        var layout = (uint)(ex?.LevelLayoutData ?? 0);
+        var layout = RundownManager.ActiveExpedition?.LevelLayoutData ?? 0u;
         // The cache is keyed by layout. A missing or unreadable file also caches an empty list
         // until the layout changes or Clear runs.
         if (s_rules != null && s_layout == layout) return s_rules;

@@ -34,7 +34,7 @@ internal static class BigPickupDump
                 var c = e.Value as CarryItemPickup_Core;
                 var nm = c?.PublicName ?? "?";
                 // Item 0 means there is no ItemDataBlock.
-                uint pid = c?.ItemDataBlock != null ? (uint)c.ItemDataBlock.persistentID : 0u;
+                uint pid = c?.ItemDataBlock != null ? c.ItemDataBlock.persistentID : 0u;
                 string zn = c?.SpawnNode?.m_zone != null ? "ZONE " + c.SpawnNode.m_zone.Alias : "zone ?";
                 var p = c != null ? c.transform.position : default;
                 EntryPoint.L.LogInfo($"BIGPICKDUMP #{e.Key} '{nm}' item {pid} {zn} pos {p.x:F1},{p.y:F1},{p.z:F1}");

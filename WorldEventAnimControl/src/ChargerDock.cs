@@ -195,7 +195,7 @@ namespace WorldEventAnimControl
                 if (s_cfg == null) Reload();
                 if (s_cfg == null) return;
                 var exped = RundownManager.ActiveExpedition;
-                uint layout = exped == null ? 0u : (uint)exped.LevelLayoutData;
+                uint layout = exped == null ? 0u : exped.LevelLayoutData;
                 // This is set before the loop, so only the first generator whose Setup runs in a
                 // level becomes the source, even if copying throws partway.
                 s_cloned = true;
@@ -562,7 +562,7 @@ namespace WorldEventAnimControl
                     return;
                 }
                 var exped = RundownManager.ActiveExpedition;
-                uint layout = exped == null ? 0u : (uint)exped.LevelLayoutData;
+                uint layout = exped == null ? 0u : exped.LevelLayoutData;
                 var pos = __instance.transform.position;
                 foreach (var d in s_cfg.Docks)
                 {

@@ -220,7 +220,7 @@ namespace WorldEventAnimControl
                     try
                     {
                         if (!t.gameObject.activeInHierarchy || string.IsNullOrEmpty(t.text)) continue;
-                        hs.Add((float)t.bounds.size.y * Mathf.Abs(t.transform.localScale.y));
+                        hs.Add(t.bounds.size.y * Mathf.Abs(t.transform.localScale.y));
                     }
                     catch { }
                 }
@@ -230,7 +230,7 @@ namespace WorldEventAnimControl
                     // The median height is used so one oversized text doesn't set the scale.
                     // Example: heights 8, 10 and 30 give 10. If no text qualifies, the previous
                     // value is kept.
-                    s_refH = Mathf.Max(0.001f, (float)hs[hs.Count / 2]);
+                    s_refH = Mathf.Max(0.001f, hs[hs.Count / 2]);
                 }
                 // This runs on every scan, so the area follows layout changes every 5 seconds.
                 ScanRect(inv.gameObject);   // 무기 영역 — 미니 찢어짐용

@@ -40,7 +40,7 @@ internal static class SensorHide
     {
         var expActive = RundownManager.ActiveExpedition;
         // With no active expedition the layout is 0, so only rules whose LevelLayout is 0 apply.
-        uint layout = expActive != null ? (uint)expActive.LevelLayoutData : 0;
+        uint layout = expActive != null ? expActive.LevelLayoutData : 0;
         if (s_groups != null && s_layout == layout)
         {
             return s_groups;

@@ -50,7 +50,7 @@ internal static class SentryIntel
             var expActive = RundownManager.ActiveExpedition;
             // The layout is taken when Reload runs, so the rules stay tied to that layout until
             // Reload is called again.
-            uint layout = expActive != null ? (uint)expActive.LevelLayoutData : 0;
+            uint layout = expActive != null ? expActive.LevelLayoutData : 0;
             if (cfg != null)
             {
                 foreach (var r in cfg.Rules)
@@ -84,7 +84,7 @@ internal static class SentryIntel
             }
             var archetype = __instance.ArchetypeData;
             // A sentry with no archetype data is treated as ID 0.
-            uint archetypeId = archetype != null ? (uint)archetype.persistentID : 0;
+            uint archetypeId = archetype != null ? archetype.persistentID : 0;
             // Rules are checked in file order, and the first one that shows or is on cooldown ends
             // the search.
             foreach (var rule in s_rules)

@@ -80,7 +80,7 @@ namespace WorldEventAnimControl
                     return;
                 }
                 // Logs wave 0 when the wave has no settings block.
-                uint wave = (uint)((__instance.m_settings != null) ? ((GameDataBlockBase<SurvivalWaveSettingsDataBlock>)__instance.m_settings).persistentID : 0);
+                uint wave = (__instance.m_settings != null) ? __instance.m_settings.persistentID : 0;
                 Vector3 pos = group.GroupPosition;
                 string area = "?";
                 string zone = "?";
