@@ -1159,8 +1159,7 @@ namespace WorldEventAnimControl
             s_killStart = Time.time;
             try
             {
-                var all = PerfExp.AllEnemies();
-                foreach (Enemies.EnemyAgent en in all)
+                foreach (Enemies.EnemyAgent en in PerfExp.AllEnemies())
                 {
                     try
                     {
@@ -1266,8 +1265,7 @@ namespace WorldEventAnimControl
             int cleared = 0;
             try
             {
-                var all = PerfExp.AllEnemies();
-                foreach (Enemies.EnemyAgent en in all)
+                foreach (Enemies.EnemyAgent en in PerfExp.AllEnemies())
                 {
                     try
                     {

@@ -388,8 +388,7 @@ internal static class CellFallback
             foreach (var vol in s_vols)
             {
                 if (vol == null || vol.DimensionIndex != __1) continue;
-                var lb = vol.m_bounds;
-                if (!lb.Contains(__2)) continue;
+                if (!vol.m_bounds.Contains(__2)) continue;
                 // s_hits counts every fallback, but s_logged logs each cell only once.
                 __3 = vol; __result = true; s_hits++;
                 if (s_logged.Add(Key((int)__1, cx, cz)))

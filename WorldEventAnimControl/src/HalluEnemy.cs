@@ -178,8 +178,7 @@ namespace WorldEventAnimControl
                 if (an != null)
                 {
                     // Layer 0 only.
-                    var st = an.GetCurrentAnimatorStateInfo(0);
-                    hash = st.shortNameHash;
+                    hash = an.GetCurrentAnimatorStateInfo(0).shortNameHash;
                     var info = an.GetCurrentAnimatorClipInfo(0);
                     if (info != null && info.Length > 0) { if (info[0].clip != null) clip = info[0].clip.name; }
                 }

@@ -1348,8 +1348,7 @@ internal static class TwinSync
                 string status = "?";
                 try
                 {
-                    pDoorState s = door.m_sync.GetCurrentSyncState();
-                    status = s.status.ToString();
+                    status = door.m_sync.GetCurrentSyncState().status.ToString();
                 }
                 catch { }
                 sb.Append($" ZONE {z.Alias} {status}");

@@ -181,8 +181,7 @@ internal static partial class WeaponWav {
                 float gv = r.FollowGameVolume ? GameVolume() : 1f;
                 vol *= gv;
                 Sources();
-                int i = s_cur;
-                var src = s_src[i];
+                var src = s_src[s_cur];
                 // Shots rotate through the pool so overlapping shots do not cut each other off.
                 s_cur = (s_cur + 1) % s_src.Length;
                 var clip = kv.Value;

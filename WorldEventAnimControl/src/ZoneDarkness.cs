@@ -209,8 +209,7 @@ namespace WorldEventAnimControl
                         GameObject go = null;
                         try { go = light.gameObject; } catch { }
                         if (go == null || go.activeInHierarchy) continue; // 아직 꺼진 것만
-                        var scene = go.scene;
-                        if (!scene.IsValid()) continue;
+                        if (!go.scene.IsValid()) continue;
                         Vector3 lp = light.transform.position;
                         foreach (var sl in missing)
                         {
