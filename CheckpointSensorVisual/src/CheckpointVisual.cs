@@ -333,8 +333,8 @@ internal static class CheckpointVisual
     /// </summary>
     private static Material ApplyEmissiveRing(GameObject clone, Color sensorColor)
     {
-        SkinnedMeshRenderer mesh = clone.GetComponentInChildren<SkinnedMeshRenderer>(true);
-        if (mesh == null)
+        SkinnedMeshRenderer ringRenderer = clone.GetComponentInChildren<SkinnedMeshRenderer>(true);
+        if (ringRenderer == null)
         {
             return null;
         }
@@ -382,7 +382,7 @@ internal static class CheckpointVisual
             sensorColor.b * intensity,
             1f));
         // A new material is made on every call, one for each sensor.
-        mesh.sharedMaterial = mat;
+        ringRenderer.sharedMaterial = mat;
         if (!s_ringLogged)
         {
             s_ringLogged = true;

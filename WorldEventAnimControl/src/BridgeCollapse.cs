@@ -1074,14 +1074,14 @@ namespace WorldEventAnimControl
                 EntryPoint.L.LogInfo("BRIDGE 낙하 연출 중 다운됨 - 연출 중단");
                 // True when the player was downed before landing. Injure and Landed have not run
                 // yet in that case, so they run here.
-                bool wasLying = s_fall == FallPhase.Falling;
+                bool wasFalling = s_fall == FallPhase.Falling;
                 s_fall = FallPhase.None;
                 s_fallPlayer = null;
                 s_fallCam = null;
                 FallSoundStop("다운");
                 try { holder.localRotation = s_holderRot0; cam.SetNewPosOffset(s_camOffset0); } catch { }
                 try { cam.PlayerMoveEnabled = true; } catch { }
-                if (wasLying) { Injure(); Landed(p); }
+                if (wasFalling) { Injure(); Landed(p); }
                 SpeedScale(s_injured ? s_cfg.AfterFallMoveSpeed : 1f);
                 return;
             }
@@ -1152,7 +1152,7 @@ namespace WorldEventAnimControl
 
         private static void KillOutside()
         {
-            int reached = 0;
+            int queued = 0;
             int kept = 0;
             s_killQueue.Clear();
             s_killN = 0;
@@ -1166,14 +1166,14 @@ namespace WorldEventAnimControl
                         if (en == null || !en.Alive) continue;
                         if (KeepEnemy(en)) { kept++; continue; }
                         s_killQueue.Enqueue(en);
-                        reached++;
+                        queued++;
                     }
                     catch { }
                 }
             }
             catch (Exception e) { EntryPoint.L.LogWarning($"BRIDGE 낙하 뒤 정리 실패: {e.Message}"); }
             s_killCheckAt = Time.time + 0.5f;
-            EntryPoint.L.LogInfo($"BRIDGE 낙하 뒤 정리 시작: 도넛방 밖 적 {reached}마리, 도넛방(ZONE {s_cfg.KillKeepZone} '{s_cfg.KillKeepArea}') {kept}마리는 그대로");
+            EntryPoint.L.LogInfo($"BRIDGE 낙하 뒤 정리 시작: 도넛방 밖 적 {queued}마리, 도넛방(ZONE {s_cfg.KillKeepZone} '{s_cfg.KillKeepArea}') {kept}마리는 그대로");
         }
 
         private static float s_killCheckAt;
@@ -1378,7 +1378,7 @@ namespace WorldEventAnimControl
         private static void EndFall(bool abort)
         {
             Player.PlayerAgent p = s_fallPlayer;
-            bool wasLying = s_fall != FallPhase.None;
+            bool wasRunning = s_fall != FallPhase.None;
             FPSCamera cam = s_fallCam;
             s_fall = FallPhase.None;
             s_fallPlayer = null;
@@ -1386,7 +1386,7 @@ namespace WorldEventAnimControl
             FallSoundStop(abort ? "중단" : "일어남");
             // Nothing to restore when no sequence was running. The fall sound is still stopped
             // above.
-            if (!wasLying || (p == null && cam == null)) { return; }
+            if (!wasRunning || (p == null && cam == null)) { return; }
             try
             {
                 FPSCamera c = p != null ? p.FPSCamera : cam;

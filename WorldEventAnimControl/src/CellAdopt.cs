@@ -144,7 +144,7 @@ internal static class CellAdopt
         try
         {
             var b = v.m_bounds;
-            var touching = v.Cast<AIG_NodeVolume>();
+            var baseVolume = v.Cast<AIG_NodeVolume>();
             var list = v.m_nodeClusters;
             var names = new List<string>();
             int linked = 0;
@@ -165,7 +165,7 @@ internal static class CellAdopt
                     // matches.
                     if (pos.x < b.min.x || pos.x > b.max.x || pos.z < b.min.z || pos.z > b.max.z) continue; // cluster in another room
                     // The node volume field takes the base volume type, hence the cast.
-                    nc.m_nodeVolume = touching;
+                    nc.m_nodeVolume = baseVolume;
                     bool dup = false;
                     if (list != null)
                     {
@@ -214,8 +214,8 @@ internal static class CellAdopt
         if (tile == null) return "empty cell";
         var root = tile.m_geoRoot;
         if (root == null) return "tile without geomorph";
-        var visible = root.m_nodeVolume;
-        var vol = visible != null ? visible.TryCast<AIG_GeomorphNodeVolume>() : null;
+        var nodeVolume = root.m_nodeVolume;
+        var vol = nodeVolume != null ? nodeVolume.TryCast<AIG_GeomorphNodeVolume>() : null;
         if (vol == null) return "no node volume";
         var voxVol = vol.m_voxelNodeVolume;
         if (voxVol == null) return "no voxel volume";

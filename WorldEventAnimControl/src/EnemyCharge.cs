@@ -1037,10 +1037,10 @@ internal static class EnemyCharge
     private static void MoveTo(Tracked t, Vector3 want, bool host)
     {
         var e = t.E;
-        var now = e.Position;
+        var cur = e.Position;
         if (host && t.Nav != null && t.Nav.enabled && t.Nav.isOnNavMesh)
         {
-            var d = want - now;
+            var d = want - cur;
             // Nav.Move slides the agent along the walkable mesh, so the host's enemy stops at its
             // edge.
             d.y = 0f;                                        // height comes from the ground below

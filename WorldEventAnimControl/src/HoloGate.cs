@@ -176,12 +176,12 @@ namespace WorldEventAnimControl
             try
             {
                 string f = e.WorldEventObjectFilter ?? "";
-                bool allMesh = f == "*";
+                bool allGates = f == "*";
                 int hit = 0;
                 foreach (var lv in s_live)
                 {
                     // "Name" selects one gate; "*" or "" selects all.
-                    if (!allMesh && f != "" &&
+                    if (!allGates && f != "" &&
                         !string.Equals(f, lv.Def.Name, StringComparison.OrdinalIgnoreCase))
                         continue;
                     // An event Duration of zero or less falls back to the gate's own Duration.

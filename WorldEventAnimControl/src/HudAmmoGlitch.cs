@@ -400,15 +400,15 @@ namespace WorldEventAnimControl
                 float shift = Mathf.Clamp(s_def.MiniTearTextShift, 0f, 6f);
                 float stretch = Mathf.Clamp(s_def.MiniTearTextStretch, 0f, 0.95f);
                 float vert = Mathf.Clamp(s_def.MiniTearVertical, 0f, 1f);
-                float onp = Mathf.Clamp01(s_def.MiniTearTextChance);
-                float smnp = Mathf.Clamp01(s_def.MiniTearSmear);
+                float onChance = Mathf.Clamp01(s_def.MiniTearTextChance);
+                float smearChance = Mathf.Clamp01(s_def.MiniTearSmear);
                 foreach (var t in s_texts)
                 {
                     if (s_ttCount >= TT_MAX) break;
                     if (!TextBox(t, cam, out var tr, out float h)) continue;
                     int i = s_ttCount++;
                     s_ttRect[i] = tr;
-                    s_ttOn[i] = Random.value < onp;   // 이번엔 멀쩡한 글자도 있다
+                    s_ttOn[i] = Random.value < onChance;   // 이번엔 멀쩡한 글자도 있다
 
                     // The integer Random.Range excludes its upper bound, so this gives 2..nb
                     // lines.
@@ -426,7 +426,7 @@ namespace WorldEventAnimControl
                         s_ttShift[i, k] = Random.value < 0.8f ? Random.Range(-shift, shift) * h : 0f; // 비율→이 상자 키(높이) 단위
                         s_ttStretch[i, k] = Random.value < 0.4f ? 1f - Random.Range(0f, stretch) : 1f;
                         s_ttVy[i, k] = Random.value < 0.35f ? Random.Range(-vert, vert) : 0f;          // 비율(키의 배수)
-                        s_ttSmear[i, k] = Random.value < smnp;
+                        s_ttSmear[i, k] = Random.value < smearChance;
                     }
                 }
             }

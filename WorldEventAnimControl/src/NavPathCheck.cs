@@ -115,13 +115,13 @@ namespace WorldEventAnimControl
             // leaves Tick idle. Positions from the previous level also never count as movement.
             s_cfg = null;
             s_lastPos.Clear();
-            string area(Vector3 fx)
+            string area(Vector3 point)
             {
                 try
                 {
                     // "-" means no course node within 2 m of the point; "?" means the lookup
                     // threw.
-                    return AIG_CourseNode.TryGetCourseNode(eDimensionIndex.Reality, fx, 2f, out var gn)
+                    return AIG_CourseNode.TryGetCourseNode(eDimensionIndex.Reality, point, 2f, out var gn)
                         && gn != null ? $"ZONE {gn.m_zone?.Alias} {Short(gn.m_area?.name)}" : "-";
                 }
                 catch { return "?"; }
@@ -400,7 +400,7 @@ namespace WorldEventAnimControl
                     }
                 var line = new StringBuilder();
                 var stuck = new List<(string s, float d)>();
-                int total = 0, walking = 0;
+                int total = 0, awakeTotal = 0;
                 var stuckDetail = new List<string>();
                 HashSet<IntPtr> seen = new();
                 foreach (LG_Zone zone in Zones())
@@ -450,17 +450,17 @@ namespace WorldEventAnimControl
                                 s_lastPos[e.Pointer] = pos;
                             }
                             total += alive;
-                            walking += awake;
+                            awakeTotal += awake;
                             line.Append($" {Short(node.m_area?.name)} {alive} ({awake} awake)");
                         }
                 // Drop enemies that died or were removed
                 foreach (IntPtr k in s_lastPos.Keys.Where(k => !seen.Contains(k)).ToList()) s_lastPos.Remove(k);
                 // A stuck enemy is always awake, so this returns exactly when no awake enemy was
                 // found. The player, door and portal lines below are skipped as well.
-                if (walking == 0 && stuck.Count == 0) return;
+                if (awakeTotal == 0 && stuck.Count == 0) return;
                 // Stuck entries are sorted by distance to the nearest player, closest first, and
                 // capped at 12.
-                EntryPoint.L.LogInfo($"NAVCHECK enemies in ZONE {string.Join(",", s_cfg.Zones)}: {total} ({walking} awake) -{line} | not moved {s_cfg.StuckMeters:0.#} m in {s_cfg.Every:0} s while awake and > 6 m from a player: {stuck.Count}" + (stuck.Count > 0 ? " -> " + string.Join(" | ", stuck.OrderBy(s => s.d).Take(12).Select(s => s.s)) : ""));
+                EntryPoint.L.LogInfo($"NAVCHECK enemies in ZONE {string.Join(",", s_cfg.Zones)}: {total} ({awakeTotal} awake) -{line} | not moved {s_cfg.StuckMeters:0.#} m in {s_cfg.Every:0} s while awake and > 6 m from a player: {stuck.Count}" + (stuck.Count > 0 ? " -> " + string.Join(" | ", stuck.OrderBy(s => s.d).Take(12).Select(s => s.s)) : ""));
                 foreach (var sd in stuckDetail) EntryPoint.L.LogInfo("NAVCHECK stuck detail: " + sd);
                 try
                 {

@@ -469,10 +469,10 @@ internal static class NavProbe
                     AIGraph.AIG_VoxelNodeVolume voxelVol = null;
                     if (floor != null)
                     {
-                        foreach (var zz in floor.allZones)
+                        foreach (var zone in floor.allZones)
                         {
-                            if (zz == null || zz.Alias != cfg.Zone) continue;
-                            foreach (var c2 in zz.m_courseNodes)
+                            if (zone == null || zone.Alias != cfg.Zone) continue;
+                            foreach (var c2 in zone.m_courseNodes)
                             {
                                 var g2 = c2?.m_area?.m_geomorph;
                                 var v2 = g2 != null ? g2.GetComponent<AIGraph.AIG_GeomorphNodeVolume>() : null;
@@ -606,10 +606,10 @@ internal static class NavProbe
                 // zone's first usable volume wins.
                 AIGraph.AIG_VoxelNodeVolume volx = null;
                 if (floor != null)
-                    foreach (var zz in floor.allZones)
+                    foreach (var zone in floor.allZones)
                     {
-                        if (zz == null || zz.Alias != cfg.Zone) continue;
-                        foreach (var c2 in zz.m_courseNodes)
+                        if (zone == null || zone.Alias != cfg.Zone) continue;
+                        foreach (var c2 in zone.m_courseNodes)
                         {
                             var g2 = c2?.m_area?.m_geomorph;
                             var v2 = g2 != null ? g2.GetComponent<AIGraph.AIG_GeomorphNodeVolume>() : null;

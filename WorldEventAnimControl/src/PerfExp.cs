@@ -104,7 +104,7 @@ internal static partial class PerfExp
         long skinUnseenUpdate = 0;
         long colliders = 0, collEnabled = 0, rigids = 0, kinematic = 0;
         var skinQ = new Dictionary<string, int>();
-        int nearby = 0;
+        int visibleEnemies = 0;
         int movingCullers = 0;
         foreach (var e in all)
         {
@@ -130,7 +130,7 @@ internal static partial class PerfExp
                 }
             }
             // An enemy counts once here if at least one of its renderers is visible.
-            if (anyVisible) nearby++;
+            if (anyVisible) visibleEnemies++;
             foreach (var c in e.GetComponentsInChildren<Collider>(true))
             {
                 if (c == null) continue;
@@ -148,7 +148,7 @@ internal static partial class PerfExp
 
         // The per-enemy figure is guarded against zero enemies. A value of -999 comes back when
         // the skin weights cannot be read.
-        return $"enemies {enemies} (with a visible renderer {nearby}, moving cullers {movingCullers}) animators {anims.Count} enabled {enabled} rootMotion {applyRootMotion} hierarchy {hier} | cull {Hist(cullH)} | update {Hist(updH)} " +
+        return $"enemies {enemies} (with a visible renderer {visibleEnemies}, moving cullers {movingCullers}) animators {anims.Count} enabled {enabled} rootMotion {applyRootMotion} hierarchy {hier} | cull {Hist(cullH)} | update {Hist(updH)} " +
                $"| transforms {transforms} ({(enemies > 0 ? transforms / enemies : 0)}/enemy) | renderers {renderers} enabled {rendEnabled} visible {rendVisible} " +
                $"| skinned {skinned} visible {skinVisible} updateWhenOffscreen {skinUnseenUpdate} quality {Hist(skinQ)} | colliders {colliders} active {collEnabled} rigidbodies {rigids} kinematic {kinematic} " +
                $"| skinWeights {GetInt(QS + "get_skinWeights", -999)}";

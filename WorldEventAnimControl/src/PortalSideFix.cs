@@ -175,7 +175,7 @@ internal static class PortalSideFix
             if (rs[i] != null) all.Add((rs[i], true));
         }
         // The original counts are kept for the log before the lists are rewritten.
-        int was = 0, got = 0, L0 = ls.Count, R0 = rs.Count;
+        int movedToA = 0, movedToB = 0, L0 = ls.Count, R0 = rs.Count;
         var A = new List<AIG_INode>();
         var B = new List<AIG_INode>();
         var seen = new HashSet<nint>();
@@ -188,20 +188,20 @@ internal static class PortalSideFix
             // from aNodes goes to B, while dv = 0.1 stays in A.
             if (Mathf.Abs(dv) < 0.25f ? isR : dv > 0)
             {
-                // got counts aNodes moved to B, and was counts bNodes moved to A.
-                B.Add(n); if (!isR) { got++; }
+                // movedToB counts aNodes moved to B, and movedToA counts bNodes moved to A.
+                B.Add(n); if (!isR) { movedToB++; }
             }
             else
             {
-                A.Add(n); if (isR) { was++; }
+                A.Add(n); if (isR) { movedToA++; }
             }
         }
         var za = p.m_nodeA.m_area != null ? p.m_nodeA.m_area.name : "?";
         var zb = p.m_nodeB.m_area != null ? p.m_nodeB.m_area.name : "?";
         // 옮길 노드가 없거나 한쪽이 비면 그대로 둠
-        if (was + got == 0 || A.Count == 0 || B.Count == 0)
+        if (movedToA + movedToB == 0 || A.Count == 0 || B.Count == 0)
         {
-            EntryPoint.L.LogInfo($"PORTALFIX ZONE {p.m_nodeA.m_zone.Alias} 포털 ({p.m_position.x:F1},{p.m_position.y:F1},{p.m_position.z:F1}) '{za}' {L0} / '{zb}' {R0}: 그대로 둠 (옮길 노드 {was + got}, 나눈 결과 {A.Count} / {B.Count})");
+            EntryPoint.L.LogInfo($"PORTALFIX ZONE {p.m_nodeA.m_zone.Alias} 포털 ({p.m_position.x:F1},{p.m_position.y:F1},{p.m_position.z:F1}) '{za}' {L0} / '{zb}' {R0}: 그대로 둠 (옮길 노드 {movedToA + movedToB}, 나눈 결과 {A.Count} / {B.Count})");
             return;
         }
         // The portal's own list objects are refilled in place.
@@ -210,7 +210,7 @@ internal static class PortalSideFix
         rs.Clear();
         for (int i = 0; i < B.Count; i++) { rs.Add(B[i]); }
         p.hasNodes = true;
-        EntryPoint.L.LogInfo($"PORTALFIX ZONE {p.m_nodeA.m_zone.Alias} 포털 ({p.m_position.x:F1},{p.m_position.y:F1},{p.m_position.z:F1}) '{za}' {L0} -> {A.Count} / '{zb}' {R0} -> {B.Count} (반대쪽 목록에 있던 노드 {was + got}개를 제 쪽으로)");
+        EntryPoint.L.LogInfo($"PORTALFIX ZONE {p.m_nodeA.m_zone.Alias} 포털 ({p.m_position.x:F1},{p.m_position.y:F1},{p.m_position.z:F1}) '{za}' {L0} -> {A.Count} / '{zb}' {R0} -> {B.Count} (반대쪽 목록에 있던 노드 {movedToA + movedToB}개를 제 쪽으로)");
     }
 }
 

@@ -13,18 +13,18 @@ internal static class RunEventList
         try
         {
             // Negative Count clamps to block 0 instead of wrapping to a huge uint.
-            var count = (uint)Math.Max(0, e.Count);
-            var list = e.WorldEventObjectFilter ?? string.Empty;
-            var block = GameDataBlockBase<WardenObjectiveDataBlock>.GetBlock(count);
+            var blockId = (uint)Math.Max(0, e.Count);
+            var listName = e.WorldEventObjectFilter ?? string.Empty;
+            var block = GameDataBlockBase<WardenObjectiveDataBlock>.GetBlock(blockId);
             if (block == null)
             {
-                EntryPoint.L.LogWarning($"RUNLIST 목표 블록 {count} 없음");
+                EntryPoint.L.LogWarning($"RUNLIST 목표 블록 {blockId} 없음");
                 return;
             }
 
             // Names match exactly and case-sensitively; any other name yields null and is logged
             // below.
-            Il2CppSystem.Collections.Generic.List<WardenObjectiveEventData>? events = list switch
+            Il2CppSystem.Collections.Generic.List<WardenObjectiveEventData>? events = listName switch
             {
                 "EventsOnActivate" => block.EventsOnActivate,
                 "EventsOnElevatorLand" => block.EventsOnElevatorLand,
@@ -33,11 +33,11 @@ internal static class RunEventList
             };
             if (events == null)
             {
-                EntryPoint.L.LogWarning($"RUNLIST 목록 이름 '{list}' 모름 (EventsOnActivate / EventsOnElevatorLand / EventsOnGotoWin)");
+                EntryPoint.L.LogWarning($"RUNLIST 목록 이름 '{listName}' 모름 (EventsOnActivate / EventsOnElevatorLand / EventsOnGotoWin)");
                 return;
             }
 
-            EntryPoint.L.LogInfo($"RUNLIST 블록 {count} {list}: 이벤트 {events.Count}개 실행");
+            EntryPoint.L.LogInfo($"RUNLIST 블록 {blockId} {listName}: 이벤트 {events.Count}개 실행");
             // An empty list is only logged, so the executor is never called with nothing to run.
             if (events.Count > 0)
             {

@@ -31,8 +31,8 @@ internal class SoundTester : MonoBehaviour
 
     private void Update()
     {
-        bool next = Input.GetKeyDown(KeyCode.PageDown), shift = Input.GetKeyDown(KeyCode.PageUp), stop = Input.GetKeyDown(KeyCode.End);
-        if (!(next || shift || stop)) return;
+        bool next = Input.GetKeyDown(KeyCode.PageDown), prev = Input.GetKeyDown(KeyCode.PageUp), stop = Input.GetKeyDown(KeyCode.End);
+        if (!(next || prev || stop)) return;
         // The file is read only once, on the first of these keys. A missing file leaves the tool
         // off, and later edits are not seen.
         if (!m_loaded)
@@ -44,9 +44,9 @@ internal class SoundTester : MonoBehaviour
         if (m_cfg == null || !m_cfg.Enabled) return;
 
         if (stop) { StopCurrent(true); return; }
-        bool color = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
+        bool shiftHeld = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
         // Shift switches to the voice list. Each list keeps its own position.
-        if (color) Voice(m_voice + (next ? 1 : -1));
+        if (shiftHeld) Voice(m_voice + (next ? 1 : -1));
         else Play(m_sound + (next ? 1 : -1));
     }
 

@@ -18,7 +18,7 @@ namespace WorldEventAnimControl
         /// Maps a source key to its speed factor. Only factors that differ from 1 by at least
         /// 0.0005 are stored, so an empty map means no change is active.
         /// </summary>
-        private static readonly Dictionary<string, float> s_f = new();
+        private static readonly Dictionary<string, float> s_factors = new();
         private static PlayerDataBlock? s_pd;
         private static float s_walk0, s_run0, s_air0, s_crouch0;
 
@@ -26,13 +26,13 @@ namespace WorldEventAnimControl
         {
             // A factor of about 1 deletes the key. If the key was not present, nothing changed, so
             // Apply is skipped.
-            if (Mathf.Abs(k - 1f) < 0.0005f) { if (!s_f.Remove(key)) return; }
+            if (Mathf.Abs(k - 1f) < 0.0005f) { if (!s_factors.Remove(key)) return; }
             else
             {
                 // Tick calls this every 0.1 s, so an unchanged factor returns here instead of
                 // rewriting PlayerData each time.
-                if (s_f.TryGetValue(key, out var cur) && Mathf.Abs(cur - k) < 0.0005f) return;
-                s_f[key] = k;
+                if (s_factors.TryGetValue(key, out var cur) && Mathf.Abs(cur - k) < 0.0005f) return;
+                s_factors[key] = k;
             }
             Apply();
         }
@@ -44,7 +44,7 @@ namespace WorldEventAnimControl
                 if (s_pd == null)
                 {
                     // 기준값 캐시 (최초 1회)
-                    if (s_f.Count == 0) return;
+                    if (s_factors.Count == 0) return;
                     if (!PlayerManager.TryGetLocalPlayerAgent(out PlayerAgent me) || me == null || me.PlayerData == null) return;
                     s_pd = me.PlayerData;
                     // Base values are captured once and every later write starts from them, so
@@ -53,11 +53,11 @@ namespace WorldEventAnimControl
                     s_walk0 = s_pd.walkMoveSpeed; s_run0 = s_pd.runMoveSpeed; s_air0 = s_pd.airMoveSpeed; s_crouch0 = s_pd.crouchMoveSpeed;
                 }
                 float m = 1f;
-                foreach (float v in s_f.Values) m *= v;
+                foreach (float v in s_factors.Values) m *= v;
                 s_pd.walkMoveSpeed = s_walk0 * m; s_pd.runMoveSpeed = s_run0 * m; s_pd.airMoveSpeed = s_air0 * m; s_pd.crouchMoveSpeed = s_crouch0 * m;
                 // When the last factor is removed, m is 1 and the base values were just written
                 // back. Clearing the cache makes the next factor recapture its base.
-                if (s_f.Count == 0) s_pd = null;
+                if (s_factors.Count == 0) s_pd = null;
             }
             catch (Exception ex) { EntryPoint.L.LogWarning("SPEEDMODS: " + ex.Message); }
         }

@@ -146,7 +146,7 @@ internal static class SplitFail
 
     static bool AllDown(List<PlayerAgent> group)
     {
-        int alive = 0;
+        int counted = 0;
         foreach (var p in group)
         {
             try
@@ -154,14 +154,14 @@ internal static class SplitFail
                 if (p == null) continue;
                 // A member whose Alive throws has already been counted, so it counts as down. Null
                 // members are skipped and not counted.
-                alive++;
+                counted++;
                 if (p.Alive) return false;
             }
             catch { }
         }
         // An empty or all-null group is never all down, so such a squad can never fail the
         // mission.
-        return alive > 0;
+        return counted > 0;
     }
 
     [HarmonyPatch(typeof(WardenObjectiveManager), nameof(WardenObjectiveManager.CheckExpeditionFailed))]

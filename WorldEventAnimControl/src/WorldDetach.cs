@@ -67,7 +67,7 @@ internal static class WorldDetach
                 if (r == null) continue;
                 // A LevelLayout of 0 applies the rule to every layout.
                 if (r.LevelLayout != 0 && r.LevelLayout != layout) continue;
-                int todo = 0;
+                int detached = 0;
                 try
                 {
                     if (string.Equals(r.Kind, "DoorAnimator", StringComparison.OrdinalIgnoreCase))
@@ -86,7 +86,7 @@ internal static class WorldDetach
                                 // Names must match exactly, and inactive children are included.
                                 if (a == null || a.gameObject.name != r.Name) continue;
                                 if (Detach(a.transform, seen, $"ZONE {z.Alias} 문 '{r.Name}'"))
-                                    todo++;
+                                    detached++;
                             }
                         }
                     }
@@ -101,7 +101,7 @@ internal static class WorldDetach
                                 if (area == null) continue;
                                 var t = area.transform.Find(r.Path);
                                 if (t == null) continue;
-                                if (Detach(t, seen, $"ZONE {z.Alias} '{r.Path}'")) todo++;
+                                if (Detach(t, seen, $"ZONE {z.Alias} '{r.Path}'")) detached++;
                             }
                         }
                     }
@@ -111,7 +111,7 @@ internal static class WorldDetach
                 { EntryPoint.L.LogWarning($"WORLDDETACH 규칙 '{r.Kind}' {r.Name}{r.Path}' 실패: {e.Message}"); }
 
                 // This is also logged when the rule threw before anything was moved.
-                if (todo == 0) EntryPoint.L.LogInfo($"WORLDDETACH 규칙 '{r.Kind}' {r.Name}{r.Path}': 이 레벨에 해당 물체 없음");
+                if (detached == 0) EntryPoint.L.LogInfo($"WORLDDETACH 규칙 '{r.Kind}' {r.Name}{r.Path}': 이 레벨에 해당 물체 없음");
             }
             if (s_items.Count > 0)
             {

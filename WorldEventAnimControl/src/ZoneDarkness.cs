@@ -128,14 +128,14 @@ namespace WorldEventAnimControl
             {
                 if (!File.Exists(ConfigPath)) return;
                 var cfg = JsonSerializer.Deserialize<Config>(File.ReadAllText(ConfigPath), s_json);
-                var ws = RundownManager.ActiveExpedition;
-                if (cfg == null || ws == null) return;
+                var expedition = RundownManager.ActiveExpedition;
+                if (cfg == null || expedition == null) return;
 
                 // 적용할 규칙 표 만들기 (zone 번호 => 규칙)
                 var ruleByZone = new Dictionary<int, Rule>();
                 foreach (var r in cfg.Rules)
                 {
-                    if (r.LevelLayout != 0 && r.LevelLayout != ws.LevelLayoutData) continue;
+                    if (r.LevelLayout != 0 && r.LevelLayout != expedition.LevelLayoutData) continue;
                     // If two rules list the same zone, the later rule wins.
                     foreach (int z in r.Zones) ruleByZone[z] = r;
                 }
@@ -146,7 +146,7 @@ namespace WorldEventAnimControl
                 {
                     // Entries with no Pos or fewer than three coordinates are ignored.
                     if (sl == null || sl.Pos == null || sl.Pos.Length < 3) continue;
-                    if (sl.LevelLayout != 0 && sl.LevelLayout != ws.LevelLayoutData) continue;
+                    if (sl.LevelLayout != 0 && sl.LevelLayout != expedition.LevelLayoutData) continue;
                     lightSels.Add(sl);
                 }
                 if (ruleByZone.Count == 0 && lightSels.Count == 0) return;
