@@ -229,6 +229,19 @@ public class Jobs12Tests
         GameHost.Cleanup();
     }
 
+    /// <summary>A bridge tile whose span lies under the player, and a BridgeCollapse.json over it with the extra keys.</summary>
+    private static GameObject Bridge(string extra)
+    {
+        var span = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        span.name = "Span";
+        span.transform.SetParent(new GameObject("geo_Bridge").AddComponent<LG_Geomorph>().transform, false);
+        Level.Cfg("BridgeCollapse.json", "{ \"Tile\": \"Bridge\", \"Groups\": [ { \"Name\": \"Span\", \"Angle\": 30 } ], "
+            + "\"TriggerMin\": { \"x\": -1, \"y\": -1, \"z\": -1 }, \"TriggerMax\": { \"x\": 1, \"y\": 3, \"z\": 1 }, "
+            + "\"BridgeMin\": { \"x\": -1, \"y\": -1, \"z\": -1 }, \"BridgeMax\": { \"x\": 1, \"y\": 3, \"z\": 1 }, "
+            + "\"ChuteTop\": { \"x\": 0, \"y\": -10, \"z\": 20 }, \"PreShake\": 0.1, \"WarpAt\": 0.2, " + extra + " }");
+        return span;
+    }
+
     private static LG_Area Area(LG_Zone zone, string name)
     {
         var area = new GameObject(name).AddComponent<LG_Area>();
@@ -288,20 +301,12 @@ public class Jobs12Tests
     public void J14_BridgeCollapse_FallInjuresAndKillsEnemiesOutsideKeepArea()
     {
         Level.Fresh();
-        var geo = new GameObject("geo_Bridge").AddComponent<LG_Geomorph>();
-        var span = GameObject.CreatePrimitive(PrimitiveType.Cube);
-        span.name = "Span";
-        span.transform.SetParent(geo.transform, false);
+        var span = Bridge("\"AfterFallHealCap\": 0.5, \"AfterFallMoveSpeed\": 0.5, \"KillOutsideDelay\": 1");
         var keepZone = Level.Zone(14);
         keepZone.m_courseNodes[0].m_area = Area(keepZone, "Area C");
         var kept = Level.Enemy(keepZone, AgentMode.Agressive);
         var outside = Level.Enemy(Level.Zone(1), AgentMode.Hibernate);
         var me = GameHost.LocalPlayer;
-        Level.Cfg("BridgeCollapse.json", "{ \"Tile\": \"Bridge\", \"Groups\": [ { \"Name\": \"Span\", \"Angle\": 30 } ], "
-            + "\"TriggerMin\": { \"x\": -1, \"y\": -1, \"z\": -1 }, \"TriggerMax\": { \"x\": 1, \"y\": 3, \"z\": 1 }, "
-            + "\"BridgeMin\": { \"x\": -1, \"y\": -1, \"z\": -1 }, \"BridgeMax\": { \"x\": 1, \"y\": 3, \"z\": 1 }, "
-            + "\"ChuteTop\": { \"x\": 0, \"y\": -10, \"z\": 20 }, \"PreShake\": 0.1, \"WarpAt\": 0.2, "
-            + "\"AfterFallHealCap\": 0.5, \"AfterFallMoveSpeed\": 0.5, \"KillOutsideDelay\": 1 }");
         GameHost.EnterLevel();
         GameHost.Frames(30);
         Assert.False(span.GetComponent<BoxCollider>().enabled);
@@ -323,18 +328,12 @@ public class Jobs12Tests
     public void J14_BridgeCollapse_DownedWhileFallingGetsTheCameraBack()
     {
         Level.Fresh();
-        var span = GameObject.CreatePrimitive(PrimitiveType.Cube);
-        span.name = "Span";
-        span.transform.SetParent(new GameObject("geo_Bridge").AddComponent<LG_Geomorph>().transform, false);
+        Bridge("\"FallLie\": { \"Enabled\": true }");
         var me = GameHost.LocalPlayer;
         var loco = me.gameObject.AddComponent<Player.PlayerLocomotion>();
         var cam = me.FPSCamera;
         cam.HolderTransform = new GameObject("Holder").transform;
         cam.SetNewPosOffset(new Vector3(0f, 1.6f, 0f));
-        Level.Cfg("BridgeCollapse.json", "{ \"Tile\": \"Bridge\", \"Groups\": [ { \"Name\": \"Span\", \"Angle\": 30 } ], "
-            + "\"TriggerMin\": { \"x\": -1, \"y\": -1, \"z\": -1 }, \"TriggerMax\": { \"x\": 1, \"y\": 3, \"z\": 1 }, "
-            + "\"BridgeMin\": { \"x\": -1, \"y\": -1, \"z\": -1 }, \"BridgeMax\": { \"x\": 1, \"y\": 3, \"z\": 1 }, "
-            + "\"ChuteTop\": { \"x\": 0, \"y\": -10, \"z\": 20 }, \"PreShake\": 0.1, \"WarpAt\": 0.2, \"FallLie\": { \"Enabled\": true } }");
         GameHost.EnterLevel();
         GameHost.Frames(90);
         Assert.NotEqual(Quaternion.identity, cam.HolderTransform.localRotation);   // rolled while falling

@@ -164,16 +164,8 @@ public class Jobs49Tests
         var zone = new GameObject("Zone3").AddComponent<LG_Zone>();
         zone.Alias = 3;
         zone.m_layer = new LG_Layer { m_type = LG_LayerType.MainLayer };
-        AIGraph.AIG_CourseNode Node(string name)
-        {
-            var area = new GameObject(name).AddComponent<LG_Area>();
-            zone.m_areas.Add(area);
-            var n = new AIGraph.AIG_CourseNode { m_area = area, m_zone = zone };
-            zone.m_courseNodes.Add(n);
-            return n;
-        }
-        var a = Node("Area_A");
-        var b = Node("Area_B");
+        var a = AreaNode(zone, "Area_A");
+        var b = AreaNode(zone, "Area_B");
         zone.DistributionData = new LG_ZoneDistribution();
         var boxes = new[] { new LG_DistributeResourceContainer { m_assignedNode = a }, new LG_DistributeResourceContainer { m_assignedNode = a } };
         foreach (var box in boxes) zone.DistributionData.ResourceContainerItems.m_itemQueue.Enqueue(box);
@@ -198,12 +190,7 @@ public class Jobs49Tests
         Level.Fresh();
         var zone = Level.Zone(3);
         zone.m_courseNodes.Clear();
-        var nodes = new[] { "Area_A", "Area_B", "Area_C", "Area_D" }.Select(name =>
-        {
-            var n = new AIGraph.AIG_CourseNode { m_area = new GameObject(name).AddComponent<LG_Area>(), m_zone = zone };
-            zone.m_courseNodes.Add(n);
-            return n;
-        }).ToArray();
+        var nodes = new[] { "Area_A", "Area_B", "Area_C", "Area_D" }.Select(name => AreaNode(zone, name)).ToArray();
         LG_DistributeResourceContainer Box(int node, eResourceContainerSpawnType type, params float[] packs)
         {
             var box = new LG_DistributeResourceContainer { m_assignedNode = nodes[node] };
@@ -227,6 +214,16 @@ public class Jobs49Tests
         Assert.Contains("disinfection containers sent to D: 1", Game.Log);
         RundownManager.ActiveExpeditionBalanceData = null!;
         GameHost.Cleanup();
+    }
+
+    /// <summary>A course node of the zone in a new area of the zone.</summary>
+    private static AIGraph.AIG_CourseNode AreaNode(LG_Zone zone, string name)
+    {
+        var area = new GameObject(name).AddComponent<LG_Area>();
+        zone.m_areas.Add(area);
+        var n = new AIGraph.AIG_CourseNode { m_area = area, m_zone = zone };
+        zone.m_courseNodes.Add(n);
+        return n;
     }
 
     [Fact]
